@@ -1,0 +1,37 @@
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Paddings;
+using Org.BouncyCastle.Security;
+using System.Text;
+
+namespace ObroZa.Client.Maui.Utils;
+public class BCCrypt
+{
+    private readonly Encoding _encoding = Encoding.UTF8;
+    private readonly IBlockCipherPadding _padding = new Pkcs7Padding();
+
+    public BCCrypt() { }
+
+
+
+    public string AESEncryption(string plain, string key, bool fips)
+    {
+        var encoding = new BCEngine(new AesEngine(), _encoding);
+        encoding.SetPadding(_padding);
+        return encoding.Encrypt(plain, key);
+    }
+
+    public string AESDecryption(string cipher, string key, bool fips)
+    {
+        BCEngine encoding = new(new AesEngine(), _encoding);
+        encoding.SetPadding(_padding);
+        return encoding.Decrypt(cipher, key);
+    }
+
+    public string NewPassword()
+    {
+        var iv = new byte[16];
+        SecureRandom rand = new SecureRandom();
+        rand.NextBytes(iv);
+        return Encoding.UTF8.GetString(iv, 0, iv.Length);
+    }
+}

@@ -1,0 +1,58 @@
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Paddings;
+using Org.BouncyCastle.Crypto.Parameters;
+using System.Text;
+
+namespace ObroZa.Client.Maui.Utils;
+public class BCEngine
+{
+    private readonly Encoding _encoding;
+    private readonly IBlockCipher _blockCipher;
+    private PaddedBufferedBlockCipher? _cipher;
+    private IBlockCipherPadding? _padding;
+
+    public BCEngine(IBlockCipher blockCipher, Encoding encoding)
+    {
+        _blockCipher = blockCipher;
+        _encoding = encoding;
+    }
+
+    public void SetPadding(IBlockCipherPadding padding)
+    {
+        if (padding != null)
+        {
+            _padding = padding;
+        }
+    }
+
+    public string Encrypt(string plain, string key)
+    {
+        var plainBytes = CryptoProcess(true, _encoding.GetBytes(plain), key);
+        return Convert.ToBase64String(plainBytes);
+    }
+    public string Decrypt(string cipher, string key)
+    {
+        var cipherBytes = CryptoProcess(false, Convert.FromBase64String(cipher), key);
+        return _encoding.GetString(cipherBytes, 0, cipherBytes.Length);
+    }
+
+    private byte[]? CryptoProcess(bool isEncryption, byte[] input, string key)
+    {
+        byte[] k, output = null;
+        try
+        {
+            _cipher = _padding == null
+                ? new PaddedBufferedBlockCipher(_blockCipher)
+                : new PaddedBufferedBlockCipher(_blockCipher, _padding);
+
+            k = _encoding.GetBytes(key);
+            _cipher.Init(isEncryption, new KeyParameter(k));
+            output = _cipher.DoFinal(input);
+        }
+        catch (CryptoException ex)
+        {
+            throw new CryptoException(ex.Message);
+        }
+        return output;
+    }
+}
