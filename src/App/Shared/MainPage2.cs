@@ -59,7 +59,7 @@ public partial class MainPage2 : ContentPage
         {
             var request = (ShowPageRequest)args;
             var page = serviceProvider.GetRequiredService<ShowHtmlPage>();
-            page.ViewModel.miv = request;
+            page.ViewModel.PageRequest = request;
             await Navigation.PushAsync(page);
         });
         pubSubService.Subscribe(ResourceStrings.LookupText(40203), async args =>
@@ -116,6 +116,7 @@ public partial class MainPage2 : ContentPage
             // handler, because an exception escaping an async void override could not be awaited
             // or caught by the caller.
             await deviceCoordinator.ApplyTheme(AppInfo.Current.RequestedTheme == AppTheme.Dark);
+            await CheckForUpdates();
         }
         catch (Exception exception)
         {

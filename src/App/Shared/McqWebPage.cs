@@ -1,6 +1,5 @@
 using Plugin.Maui.ScreenSecurity;
 using ObroZa.Client.Maui.PageModels;
-using ObroZa.Shared.Exceptions;
 
 namespace App.Shared;
 

@@ -1,15 +1,9 @@
 using CommunityToolkit.Maui.Core.Primitives;
 using CommunityToolkit.Mvvm.Input;
-using ObroZa.Client.Core.Controllers.Content;
 using ObroZa.Client.Core.Services;
 using ObroZa.Client.Maui.PageModels;
-using ObroZa.Shared.Consts;
-using ObroZa.Shared.Dtos.Subscribe;
-using ObroZa.Shared.Enums.Subscribe;
-using ObroZa.Shared.EnumsAndConsts;
 using System.Runtime.ExceptionServices;
 using CommunityToolkit.Maui.Views;
-using ObroZa.Shared.Dtos.Content;
 
 namespace App.Shared;
 

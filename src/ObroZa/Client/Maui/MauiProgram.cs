@@ -11,10 +11,31 @@ using ObroZa.Shared;
 using ObroZa.Shared.Services;
 using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.Extensions.Logging;
+using App.Shared;
+using Microsoft.EntityFrameworkCore;
+using ObroZa.Client.Core.Data;
+using ObroZa.Client.Maui.Helpers;
+using Plugin.Maui.ScreenSecurity;
+using UIKit;
 
 namespace ObroZa.Client.Maui;
 public static class MauiProgram
 {
+    public static MauiApp CreateMauiApp()
+    {
+        NativeLibraryLoader.RegisterResolver();
+        var builder = MauiApp.CreateBuilder();
+        builder.UseMauiApp<MainApp>()
+            .UseMacCatalystHost()
+            .UseScreenSecurity();
+        builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"));
+        builder.ConfigureServices();
+        var mauiApp = builder.Build();
+        using var dbContext = mauiApp.Services.GetRequiredService<IDbContextFactory<ClientAppDbContext>>().CreateDbContext();
+        dbContext.Database.EnsureCreated();
+        return mauiApp;
+    }
+
     private static void ConfigureBlazorWebViewMapping()
     {
         BlazorWebViewHandler.BlazorWebViewMapper.AppendToMapping("WebViewCustomization", (handler, view) =>
@@ -43,6 +64,7 @@ public static class MauiProgram
         var services = builder.Services;
 
         services.AddMauiBlazorWebView();
+        ConfigureBlazorWebViewMapping();
 
         if (BuildConfiguration.IsDebug())
         {

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using ObroZa.Client.Maui.Utils;
 using ObroZa.Shared.Dtos.RioExam;
-using ObroZa.Shared.Exceptions;
 using ObroZa.Shared.Services;
 using ObroZa.Shared.Services.Contracts;
 using System;

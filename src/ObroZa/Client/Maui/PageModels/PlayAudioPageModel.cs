@@ -2,20 +2,16 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Principal;
 using System.Windows.Input;
-using CommunityToolkit.Maui.Core.Platform;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EmbedIO;
-using EmbedIO.Sessions;
 using Microsoft.Extensions.DependencyInjection;
 using ObroZa.Client.Core.Resources.Languages;
 using ObroZa.Client.Core.Services.Contracts;
-using ObroZa.Client.Maui.ComponentModels;
 using ObroZa.Client.Maui.LocalWeb;
 using ObroZa.Shared.Dtos;
 using ObroZa.Shared.Dtos.PageDtos;
 using ObroZa.Shared.Services.Contracts;
-using Swan;
 
 namespace ObroZa.Client.Maui.PageModels;
 

@@ -1,6 +1,5 @@
 using EmbedIO;
 using ObroZa.Client.Core.Services.Contracts;
-using ObroZa.Client.Maui.Interfaces;
 using ObroZa.Client.Maui.LocalWeb;
 using Microsoft.Maui.Controls.PlatformConfiguration;
 using ObroZa.Client.Maui.Helpers;

@@ -42,7 +42,7 @@ public class BCEngine
         try
         {
             _cipher = _padding == null
-                ? new PaddedBufferedBlockCipher(_blockCipher)
+                ? new PaddedBufferedBlockCipher(_blockCipher, new Pkcs7Padding())
                 : new PaddedBufferedBlockCipher(_blockCipher, _padding);
 
             k = _encoding.GetBytes(key);

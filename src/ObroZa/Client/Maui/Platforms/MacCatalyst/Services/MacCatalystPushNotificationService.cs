@@ -1,8 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using ObroZa.Client.Core.ViewModels.PageModels.App.Pages.Chat;
 using ObroZa.Shared.Dtos.PushNotification;
-using ObroZa.Shared.Exceptions;
 using UIKit;
 using UserNotifications;
 using ObroZa.Client.Core.Services;

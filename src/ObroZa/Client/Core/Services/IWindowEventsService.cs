@@ -1,0 +1,7 @@
+namespace ObroZa.Client.Core.Services;
+
+public interface IWindowEventsService
+{
+    event EventHandler? WindowClosed;
+    void Windowclosing();
+}

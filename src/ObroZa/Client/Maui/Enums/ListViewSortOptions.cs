@@ -1,0 +1,8 @@
+namespace ObroZa.Client.Maui.Enums;
+
+public enum ListViewSortOptions
+{
+    None,
+    Ascending,
+    Descending,
+}

@@ -1,0 +1,6 @@
+namespace ObroZa.Shared.Dtos.Files;
+
+public class FileDto
+{
+    public string? FilePath { get; set; }
+}
