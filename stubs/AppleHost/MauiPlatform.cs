@@ -146,11 +146,22 @@ namespace UIKit
     public partial class UIApplication
     {
         /// <summary>
-        /// The host: sets up the main thread, the Essentials and the console, creates the delegate and launches it.
-        /// A first argument that is an absolute URL becomes the launch's universal link. Returns when standard
-        /// input closes.
+        /// The host: launches the app (see <see cref="Launch"/>), keeps it running until standard input closes, then
+        /// ends it.
         /// </summary>
         public static int Main(string[]? args, string? principalClassName, Type delegateType)
+        {
+            var dispatcher = Launch(args, delegateType);
+            ConsoleDialog.RunUntilInputCloses();
+            dispatcher.DispatchAsync(() => (SharedApplication.Delegate as MauiUIApplicationDelegate)?.WillTerminate(SharedApplication)).GetAwaiter().GetResult();
+            return 0;
+        }
+
+        /// <summary>
+        /// Sets up the main thread and the Essentials, creates the delegate and launches it on the main thread. A
+        /// first argument that is an absolute URL becomes the launch's universal link.
+        /// </summary>
+        public static IDispatcher Launch(string[]? args, Type delegateType)
         {
             var dispatcher = HostDispatcher.Start();
             StandInEssentials.Install();
@@ -164,9 +175,7 @@ namespace UIKit
                 appDelegate.FinishedLaunching(SharedApplication, new NSDictionary());
                 Console.WriteLine("Application started. Close standard input to quit.");
             }).GetAwaiter().GetResult();
-            ConsoleDialog.RunUntilInputCloses();
-            dispatcher.DispatchAsync(() => (SharedApplication.Delegate as MauiUIApplicationDelegate)?.WillTerminate(SharedApplication)).GetAwaiter().GetResult();
-            return 0;
+            return dispatcher;
         }
     }
 

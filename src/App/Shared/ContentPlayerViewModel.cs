@@ -84,7 +84,7 @@ public partial class ContentPlayerViewModel : ObservableObject
             IsErrorShown = false;
             if (args.Result != WebNavigationResult.Success)
             {
-                await Shell.Current.DisplayAlert(ResourceStrings.LookupText(33954), args.Result.ToString(), ResourceStrings.LookupText(34123));
+                await Application.Current.MainPage.DisplayAlert(ResourceStrings.LookupText(33954), args.Result.ToString(), ResourceStrings.LookupText(34123));
             }
         }
         catch { }

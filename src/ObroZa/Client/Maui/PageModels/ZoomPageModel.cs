@@ -38,7 +38,7 @@ namespace ObroZa.Client.Maui.PageModels
             // user.
             if (args.Result != WebNavigationResult.Success)
             {
-                await Shell.Current.DisplayAlert("Loading Completion Result!", $"{args.Result}", "Ok");
+                await Application.Current.MainPage.DisplayAlert("Loading Completion Result!", $"{args.Result}", "Ok");
                 return;
             }
         }
@@ -112,7 +112,7 @@ namespace ObroZa.Client.Maui.PageModels
             }
             catch (Exception ex)
             {
-                await Shell.Current.DisplayAlert("Arise an Exception", ex.Message, "Ok");
+                await Application.Current.MainPage.DisplayAlert("Arise an Exception", ex.Message, "Ok");
             }
         }
     }
