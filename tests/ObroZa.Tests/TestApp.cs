@@ -1,7 +1,9 @@
 using System.Net;
 using System.Text;
 using App.Shared;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using ObroZa.Client.Core.Data;
 using ObroZa.Client.Core.Services.Contracts;
 using ObroZa.Client.Maui.Platforms.MacCatalyst;
 using UIKit;
@@ -15,10 +17,21 @@ public static class TestApp
 {
     static TestApp()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("obroza-tests").FullName);
+        var data = Directory.CreateTempSubdirectory("obroza-tests").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
         Console.SetOut(new Recorder(Console.Out));
+        // A download saved by an earlier run, for the app to load when it starts.
+        var options = new DbContextOptionsBuilder<ClientAppDbContext>().UseSqlite($"Data Source={Directory.CreateDirectory(Path.Combine(data, "ObroZa")).FullName}/ObroZa.db").Options;
+        using (var dbContext = new ClientAppDbContext(options))
+        {
+            dbContext.Database.EnsureCreated();
+            dbContext.DownloadPackages.Add(new() { Id = SavedDownloadId, Urls = ["http://127.0.0.1:1/saved.bin"], FileName = "saved.bin", TotalFileSize = 10, ReceivedBytesSize = 4, SaveProgress = 40 });
+            dbContext.SaveChanges();
+        }
         UIApplication.Launch([], typeof(AppDelegate));
     }
+
+    public const int SavedDownloadId = 4242;
 
     public static IServiceProvider Services => IPlatformApplication.Current!.Services;
 
