@@ -43,6 +43,8 @@ public static class TestApp
 
     public static Task Run(Func<Task> action) => MainThread.InvokeOnMainThreadAsync(action);
 
+    public static Task Run(Action action) => MainThread.InvokeOnMainThreadAsync(action);
+
     public static Task<T> Run<T>(Func<T> action) => MainThread.InvokeOnMainThreadAsync(action);
 
     /// <summary>Pops every page above the main page.</summary>
