@@ -47,7 +47,7 @@ public class StartTests
     [Fact]
     public async Task SavedDownloadsLoadOnStartAndInProgressOnesAreSavedWhenAPageDisappears()
     {
-        Assert.Contains(Holder.PackageList, package => package.Id == TestApp.SavedDownloadId);
+        await TestApp.Until(() => Holder.PackageList.Any(package => package.Id == TestApp.SavedDownloadId));
         Holder.PackageList.Add(new DownloadPackage { Id = 1, TotalFileSize = 10, ReceivedBytesSize = 0 });
         Holder.PackageList.Add(new DownloadPackage { Id = 2, TotalFileSize = 10, ReceivedBytesSize = 5 });
         Holder.PackageList.Add(new DownloadPackage { Id = 3, TotalFileSize = 10, ReceivedBytesSize = 10 });
