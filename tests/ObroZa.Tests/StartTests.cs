@@ -8,6 +8,8 @@ using ObroZa.Client.Core.Data;
 using ObroZa.Client.Core.Services;
 using ObroZa.Client.Core.Utils;
 using ObroZa.Shared.Dtos;
+using Maui.AppStores;
+using ObroZa.Client.Core.Services.Contracts;
 using Plugin.Maui.ScreenSecurity;
 using UIKit;
 
@@ -22,6 +24,32 @@ public class StartTests
         Assert.IsType<MainPage2>(TestApp.Navigation.CurrentPage);
         Assert.Equal(Preferences.Get("DeviceId", ""), AppConstants.DeviceKey);
         Assert.StartsWith(FileSystem.AppDataDirectory, AppConstants.DownloadsFolder);
+        var mark = TestApp.Mark();
+        TestApp.Get<IScreenService>().CheckScreenMirroring();
+        Assert.Equal("Mirroring to: 1\n", TestApp.Printed(mark));
+    }
+
+    [Fact]
+    public async Task MainPageOffersANewerStoreVersionOncePerVersion()
+    {
+        AppStoreInfo.Current.LatestVersion = new Version(99, 0);
+        try
+        {
+            var mark = TestApp.Mark();
+            await TestApp.Run(() => TestApp.Navigation.PushAsync(new ContentPage()));
+            await TestApp.Reset();
+            await TestApp.Until(() => TestApp.Printed(mark).Contains("ALERT: New version is available"));
+            await TestApp.Until(() => TestApp.Printed(mark).Contains("OPEN: the app's page in the store"));
+            mark = TestApp.Mark();
+            await TestApp.Run(() => TestApp.Navigation.PushAsync(new ContentPage()));
+            await TestApp.Reset();
+            await Task.Delay(3500);
+            Assert.DoesNotContain("ALERT:", TestApp.Printed(mark));
+        }
+        finally
+        {
+            AppStoreInfo.Current.LatestVersion = null;
+        }
     }
 
     [Fact]
