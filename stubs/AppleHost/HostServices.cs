@@ -29,7 +29,6 @@ namespace UIKit
                 }
             }) { IsBackground = true, Name = "Main thread" };
             dispatcher.thread.Start();
-            SynchronizationContext.SetSynchronizationContext(null);
             DispatcherProvider.SetCurrent(dispatcher);
             return dispatcher;
         }

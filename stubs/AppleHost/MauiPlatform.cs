@@ -1,7 +1,6 @@
 // Stand-in for MAUI's iOS platform layer (MauiUIApplicationDelegate, the iOS lifecycle events) and for UIKit's
 // UIApplication.Main: the host that brings the app up headless on this machine and keeps it running until
 // standard input closes.
-using System.Reflection;
 using Foundation;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Handlers;
