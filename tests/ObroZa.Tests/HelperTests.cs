@@ -85,6 +85,7 @@ public class HelperTests
     [Fact]
     public void TelemetryCarriesSessionDeviceAndVersion()
     {
+        _ = TestApp.Services;
         var initializer = new MauiTelemetryInitializer();
         var first = new TraceTelemetry();
         var second = new TraceTelemetry();
