@@ -129,7 +129,7 @@ public class ContentPageTests
         await TestApp.Until(() => audio.ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog == 45);
         await TestApp.Until(() => !TestApp.Navigation.Navigation.NavigationStack.Contains(video) && !TestApp.Navigation.Navigation.NavigationStack.Contains(vod));
         await TestApp.Until(() => data.WatchTimeInSecondsDebitForProductByActivationId(743).Result == 3620);
-        Assert.Equal(1, (await data.GetAnalyticsDetailsById(43, 9, 0, 743))!.OpensDetails);
+        await TestApp.Until(() => data.GetAnalyticsDetailsById(43, 9, 0, 743).Result?.OpensDetails == 1);
         await TestApp.Reset();
     }
 }
