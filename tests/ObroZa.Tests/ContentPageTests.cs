@@ -4,6 +4,7 @@ using CommunityToolkit.Maui.Views;
 using ObroZa.Client.Core.Services.Contracts;
 using ObroZa.Shared.Dtos;
 using ObroZa.Shared.Dtos.PageDtos;
+using ObroZa.Shared.Services.Contracts;
 using Plugin.Maui.ScreenSecurity;
 
 namespace ObroZa.Tests;
@@ -129,7 +130,8 @@ public class ContentPageTests
         await TestApp.Until(() => audio.ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog == 45);
         await TestApp.Until(() => !TestApp.Navigation.Navigation.NavigationStack.Contains(video) && !TestApp.Navigation.Navigation.NavigationStack.Contains(vod));
         await TestApp.Until(() => data.WatchTimeInSecondsDebitForProductByActivationId(743).Result == 3620);
-        await TestApp.Until(() => data.GetAnalyticsDetailsById(43, 9, 0, 743).Result?.OpensDetails == 1);
+        var userId = Convert.ToInt32(await TestApp.Get<IStorageService>().GetItem("userId"));
+        await TestApp.Until(() => data.GetAnalyticsDetailsById(43, 9, userId, 743).Result?.OpensDetails == 1);
         await TestApp.Reset();
     }
 }
