@@ -38,9 +38,9 @@ public class ExamAndZoomTests
         Assert.Equal("https://play.exams.example/app/mcqfpa?at=tok&rt=7&id=61&st=661&ex=6", page.ViewModel.Url);
         Assert.True(TestApp.Get<IScreenSecurity>().IsProtectionEnabled);
         var webView = (WebView)((Grid)page.Content).Children[0];
+        await TestApp.Until(() => (webView.Source as UrlWebViewSource)?.Url == page.ViewModel.Url);
         await TestApp.Run(() => ((IWebViewController)webView).SendNavigating(new WebNavigatingEventArgs(WebNavigationEvent.NewPage, null, "https://exam.test/tut-cancel")));
-        await TestApp.Until(() => webView.Source is UrlWebViewSource);
-        Assert.Equal("https://play.exams.example/app/examreport?at=tok&rt=7&ex=10", ((UrlWebViewSource)webView.Source).Url);
+        await TestApp.Until(() => ((UrlWebViewSource)webView.Source).Url == "https://play.exams.example/app/examreport?at=tok&rt=7&ex=10");
 
         page = await OpenExam(Exam(7, 8));
         await Task.Delay(200);
