@@ -136,7 +136,7 @@ namespace UIKit
         static void Set(Type type, string method, object implementation) =>
             type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(null, [implementation]);
 
-        static string AppData => Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "ObroZa")).FullName;
+        static string AppData => field ??= Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "ObroZa")).FullName;
 
         sealed class Folders : IFileSystem
         {
