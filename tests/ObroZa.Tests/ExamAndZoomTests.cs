@@ -107,5 +107,7 @@ public class CryptoTests
         Assert.Equal("pass word", crypt.AESDecryption(cipher, key, false));
         Assert.ThrowsAny<Exception>(() => crypt.AESDecryption(cipher, "fedcba9876543210fedcba9876543210", false));
         Assert.ThrowsAny<ArgumentException>(() => crypt.AESDecryption(cipher, "YOUR_SALT_TEXT", false));
+        var password = crypt.NewPassword();
+        Assert.Equal("pass word", crypt.AESDecryption(crypt.AESEncryption("pass word", password, false), password, false));
     }
 }

@@ -73,17 +73,19 @@ public class LocalWebTests
     }
 
     [Fact]
-    public async Task StreamControllerServesPlaylistOnceSecretIsSetAndClearsIt()
+    public async Task StreamControllerServesPlaylistOnceToAKnownClient()
     {
-        AppConstants.M3u8ClientSecret = null;
+        AppConstants.M3u8ClientId = null;
+        AppConstants.M3u8ClientSecret = "secret";
         var routes = (WebServer server) => server.WithWebApi("/api", module => module.WithController(() => new StreamController()));
         Assert.Equal(HttpStatusCode.NotFound, (await Serve(routes, "/api/file.m3u8"))[0].StatusCode);
-        AppConstants.M3u8ClientSecret = "secret";
+        AppConstants.M3u8ClientId = "client";
         AppConstants.M3u8File = "#EXTM3U";
         var response = (await Serve(routes, "/api/file.m3u8"))[0];
         Assert.Equal("text/plain", response.Content.Headers.ContentType!.MediaType);
         Assert.Equal("#EXTM3U", await response.Content.ReadAsStringAsync());
-        Assert.Equal("", AppConstants.M3u8ClientSecret);
+        Assert.Null(AppConstants.M3u8ClientSecret);
+        Assert.Equal(HttpStatusCode.NotFound, (await Serve(routes, "/api/file.m3u8"))[0].StatusCode);
     }
 
     [Fact]

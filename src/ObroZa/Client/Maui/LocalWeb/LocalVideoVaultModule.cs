@@ -134,7 +134,7 @@ namespace ObroZa.Client.Maui.LocalWeb
 
 			// The leading slash is dropped before decoding so that sanitizePath adds exactly one
 			// back. For example, "/a%20b.ts" becomes "a b.ts" and then "/a b.ts".
-			path = WebUtility.UrlDecode(path.Substring(1));
+			path = Uri.UnescapeDataString(path.Substring(1));
 			path = sanitizePath(path);
 
 			// A missing file gives a 404 with an empty body, and the output stream is still closed
@@ -147,7 +147,7 @@ namespace ObroZa.Client.Maui.LocalWeb
 			{
 				try
 				{
-					var fileStream = cvReader.OpenFile(path, "r", "");
+					using var fileStream = cvReader.OpenFile(path, "r", "");
 					var extension = Path.GetExtension(path);
 					// An extension not in the table is sent as application/octet-stream.
 					var mime = MimeTypes.TryGetValue(extension, out var referenceMime) ? referenceMime : "application/octet-stream";

@@ -134,7 +134,7 @@ namespace ObroZa.Client.Maui.LocalWeb
 			var path = context.Request.Url.AbsolutePath;
 			// The leading slash is dropped before decoding so that sanitizePath adds exactly one
 			// back. For example, "/a%20b.html" becomes "/a b.html".
-			path = WebUtility.UrlDecode(path.Substring(1));
+			path = Uri.UnescapeDataString(path.Substring(1));
 			path = sanitizePath(path);
 
 			// An empty path or the alias is replaced by the first entry of _indexFiles. The loop
@@ -158,7 +158,7 @@ namespace ObroZa.Client.Maui.LocalWeb
 			{
 				try
 				{
-					var fileStream = cvReader.OpenFile(path, "r", "");
+					using var fileStream = cvReader.OpenFile(path, "r", "");
 					var extension = Path.GetExtension(path);
 					// Unknown extensions default to text/html here, whereas the video module
 					// defaults to octet-stream.

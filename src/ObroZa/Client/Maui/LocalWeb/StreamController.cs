@@ -17,7 +17,7 @@ namespace ObroZa.Client.Maui.LocalWeb
 		public async Task GetM3u8()
 		{
 			//User or Security Violation
-			if (string.Format("{0}", AppConstants.M3u8ClientId) == null 
+			if (AppConstants.M3u8ClientId == null 
 				|| AppConstants.M3u8ClientSecret == null)
 			{
 				HttpContext.Response.StatusCode = 404; // not found
@@ -30,7 +30,7 @@ namespace ObroZa.Client.Maui.LocalWeb
 					HttpContext.Response.ContentType = MimeType.PlainText;
 					await extStream.WriteAsync(AppConstants.M3u8File);
 					// To avoid bad usage clear the secret
-					AppConstants.M3u8ClientSecret = "";
+					AppConstants.M3u8ClientSecret = null;
 				}
 				catch (Exception e)
 				{

@@ -32,6 +32,6 @@ public class BCCrypt
         var iv = new byte[16];
         SecureRandom rand = new SecureRandom();
         rand.NextBytes(iv);
-        return Encoding.UTF8.GetString(iv, 0, iv.Length);
+        return Convert.ToBase64String(iv);
     }
 }
