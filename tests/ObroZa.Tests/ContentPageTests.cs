@@ -1,4 +1,7 @@
 using System.Net;
+using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
+using ObroZa.Client.Maui.PageModels;
 using App.Shared;
 using CommunityToolkit.Maui.Views;
 using ObroZa.Client.Core.Services.Contracts;
@@ -25,6 +28,10 @@ public class ContentPageTests
         return (T)TestApp.Navigation.CurrentPage;
     }
 
+    static bool Ticking(Page page) => ((IDispatcherTimer?)page.GetType().GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page))?.IsRunning != false;
+
+    static Task Handled(int mark) => TestApp.Until(() => TestApp.Printed(mark).Contains("fail: ObroZa.Client.Core.Services.ExceptionHandler"));
+
     static Task Alerted(int mark, string alert, int seconds = 10) => TestApp.Until(() => TestApp.Printed(mark).Contains("ALERT: " + alert), seconds);
 
     [Fact]
@@ -38,6 +45,10 @@ public class ContentPageTests
         mark = TestApp.Mark();
         await TestApp.Publish(39939, Request(2, opens: 0));
         await TestApp.Until(() => TestApp.Printed(mark).Contains("ALERT: No more opens | All 0 opens"));
+        mark = TestApp.Mark();
+        await TestApp.Publish(39939, new ShowPageRequest { Product = Request(4).Product });
+        await Handled(mark);
+        await TestApp.Reset();
 
         var page = await Opened<PlayVideoPage>(39939, Request(3));
         await TestApp.Until(() => !string.IsNullOrEmpty(page.PageModel.Source));
@@ -48,6 +59,7 @@ public class ContentPageTests
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         await TestApp.Reset();
         Assert.False(TestApp.Get<IScreenSecurity>().IsProtectionEnabled);
+        Assert.False(Ticking(page));
     }
 
     [Fact]
@@ -62,6 +74,10 @@ public class ContentPageTests
         var page = await Opened<PlayAudioPage>(40267, Request(13));
         await TestApp.Until(() => !string.IsNullOrEmpty(page.ViewModel.Source) && page.ViewModel.Source == ((MediaElement)page.Content).Source);
         await TestApp.Reset();
+        var model = AutoInjectExtensions.Inject(ActivatorUtilities.CreateInstance<PlayAudioPageModel>(TestApp.Services), TestApp.Services);
+        mark = TestApp.Mark();
+        await TestApp.Run(() => model.PageRequest = new ShowPageRequest { Product = Request(14).Product });
+        await Handled(mark);
     }
 
     [Fact]
@@ -85,6 +101,9 @@ public class ContentPageTests
         await TestApp.Publish(40465, Request(22, opens: 1));
         await Alerted(mark, "No more opens | All 1 opens");
         await TestApp.Reset();
+        await TestApp.Run(() => TestApp.Navigation.PushAsync(new ShowHtmlPage(TestApp.Get<ContentPlayerViewModel>())));
+        Assert.True(TestApp.Get<IScreenSecurity>().IsProtectionEnabled);
+        await TestApp.Reset();
     }
 
     [Fact]
@@ -104,6 +123,7 @@ public class ContentPageTests
         var request = Request(34);
         Assert.StartsWith("https://stream.test/", await TestApp.Get<IPlayerJSService>().GetUrl(request.Content!, request.Product!));
         await TestApp.Reset();
+        Assert.False(Ticking(page));
     }
 
     /// <summary>Each page debits watch time every 30 playing seconds and stops at an exhausted balance.</summary>

@@ -14,7 +14,7 @@ public partial class PlayAudioPage : ContentPage
     /// </summary>
     private int myCounter;
     private long _currentProgressPositionStopWatchLog;
-    private readonly IDispatcherTimer dispatcherTimerForStopWatch;
+    private IDispatcherTimer dispatcherTimerForStopWatch;
     private readonly IRelayCommand reportCommand;
 
     public IRelayCommand ReportCommand => reportCommand;
@@ -31,7 +31,7 @@ public partial class PlayAudioPage : ContentPage
 
     private void InitiateStopWatch(IDispatcherTimer dispatcherTimerForStopWatch)
     {
-        dispatcherTimerForStopWatch = Application.Current.Dispatcher.CreateTimer();
+        dispatcherTimerForStopWatch = this.dispatcherTimerForStopWatch = Application.Current.Dispatcher.CreateTimer();
         dispatcherTimerForStopWatch.Interval = TimeSpan.FromMilliseconds(1000);
         // Fires every second, but counting happens only while the media is playing, so paused or
         // buffering time is never debited.
@@ -114,6 +114,7 @@ public partial class PlayAudioPage : ContentPage
     private void PlayVideoPage_Unloaded(object sender, EventArgs e)
     {
         ViewModel.OnPageDisappearing();
+        dispatcherTimerForStopWatch.Stop();
         var mediaCellHandler = mediaElement.Handler;
         if (mediaCellHandler is null)
             return;

@@ -13,7 +13,7 @@ public partial class PlayVideoPage : ContentPage
     /// </summary>
     int _tickVal;
     long _cumulativeSeconds;
-    private readonly IDispatcherTimer _timer;
+    private IDispatcherTimer _timer;
     IScreenSecurity _screenSecurity;
     private readonly IRelayCommand _backCommand;
     public PlayVideoPageModel PageModel => (PlayVideoPageModel)BindingContext;
@@ -39,7 +39,7 @@ public partial class PlayVideoPage : ContentPage
     /// </summary>
     void CreateTimer(IDispatcherTimer timer)
     {
-        timer = Application.Current.Dispatcher.CreateTimer();
+        timer = _timer = Application.Current.Dispatcher.CreateTimer();
         timer.Interval = TimeSpan.FromMilliseconds(1000);
         timer.Tick +=(s, e) =>
         {
@@ -146,6 +146,16 @@ public partial class PlayVideoPage : ContentPage
     {
         base.OnAppearing();
         _screenSecurity.ActivateScreenSecurityProtection();
+    }
+
+    /// <summary>
+    /// Leaving the page any way but by pushing another one over it ends its timer.
+    /// </summary>
+    protected override void OnNavigatedFrom(NavigatedFromEventArgs args)
+    {
+        base.OnNavigatedFrom(args);
+        if (args.NavigationType != NavigationType.Push)
+            _timer.Stop();
     }
 
     protected override void OnDisappearing()

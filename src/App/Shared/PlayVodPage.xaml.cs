@@ -11,7 +11,7 @@ public partial class PlayVodPage : ContentPage
     int _tickVal;
     long _cumulativeSeconds;
     int _terminate30SecCalCount;
-    private readonly IDispatcherTimer _timer;
+    private IDispatcherTimer _timer;
     IScreenSecurity _screenSecurity;
     private readonly IRelayCommand _backCommand;
 
@@ -73,7 +73,7 @@ public partial class PlayVodPage : ContentPage
     /// </summary>
     void CreateTimer(IDispatcherTimer timer)
     {
-        timer = Application.Current.Dispatcher.CreateTimer();
+        timer = _timer = Application.Current.Dispatcher.CreateTimer();
         timer.Interval = TimeSpan.FromMilliseconds(1000);
         timer.Tick += (s, e) =>
         {
@@ -156,6 +156,16 @@ public partial class PlayVodPage : ContentPage
         // Unregister the Element-to-Handler mapping
         if (videoPlayer.Handler is not null)
             videoPlayer.Handler.DisconnectHandler();
+    }
+
+    /// <summary>
+    /// Leaving the page any way but by pushing another one over it ends its timer.
+    /// </summary>
+    protected override void OnNavigatedFrom(NavigatedFromEventArgs args)
+    {
+        base.OnNavigatedFrom(args);
+        if (args.NavigationType != NavigationType.Push)
+            _timer.Stop();
     }
 
     protected override void OnDisappearing()

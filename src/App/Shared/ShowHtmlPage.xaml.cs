@@ -1,4 +1,5 @@
 using Microsoft.Maui.Controls;
+using Microsoft.Extensions.DependencyInjection;
 using Plugin.Maui.ScreenSecurity;
 using ObroZa.Client.Maui.PageModels;
 
@@ -18,6 +19,7 @@ public partial class ShowHtmlPage : ContentPage
     public ShowHtmlPage(ContentPlayerViewModel viewModel)
     {
         BindingContext = viewModel;
+        screenSecurity = IPlatformApplication.Current!.Services.GetRequiredService<IScreenSecurity>();
 
         InitializeComponent();
     }

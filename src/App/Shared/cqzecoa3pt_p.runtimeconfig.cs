@@ -65,16 +65,18 @@ namespace App.Shared
                     global::ObroZa.Shared.Dtos.Download.DownloadPackageDto packageDto = ((global::ObroZa.Shared.Dtos.Download.DownloadPackageDto)(global::Newtonsoft.Json.JsonConvert.DeserializeObject(json, typeof(global::ObroZa.Shared.Dtos.Download.DownloadPackageDto))));
                     packages.Add(packageDto);
                 });
-                global::ObroZa.Client.Core.Data.ClientAppDbContext dbContext = await this.dbContextFactory.CreateDbContextAsync(default(global::System.Threading.CancellationToken));
+                using global::ObroZa.Client.Core.Data.ClientAppDbContext dbContext = await this.dbContextFactory.CreateDbContextAsync(default(global::System.Threading.CancellationToken));
                 // Every stored row is removed before the new ones are added, so after this handler
                 // the table holds only the downloads in progress at this moment, none from
                 // earlier.
+                using global::Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction transaction = await dbContext.Database.BeginTransactionAsync(default(global::System.Threading.CancellationToken));
                 await global::Microsoft.EntityFrameworkCore.RelationalQueryableExtensions.ExecuteDeleteAsync(dbContext.DownloadPackages, default(global::System.Threading.CancellationToken));
                 // The delete runs directly in the database, so this first save has no tracked
                 // changes to write; the stored rows are already gone here.
                 await ((global::Microsoft.EntityFrameworkCore.DbContext)(dbContext)).SaveChangesAsync(default(global::System.Threading.CancellationToken));
                 await ((global::Microsoft.EntityFrameworkCore.DbContext)(dbContext)).AddRangeAsync(packages, default(global::System.Threading.CancellationToken));
                 await ((global::Microsoft.EntityFrameworkCore.DbContext)(dbContext)).SaveChangesAsync(default(global::System.Threading.CancellationToken));
+                await transaction.CommitAsync(default(global::System.Threading.CancellationToken));
             }
             catch (global::System.Exception)
             {
@@ -96,7 +98,7 @@ namespace App.Shared
         {
             try
             {
-                global::ObroZa.Client.Core.Data.ClientAppDbContext dbContext = await this.dbContextFactory.CreateDbContextAsync(default(global::System.Threading.CancellationToken));
+                using global::ObroZa.Client.Core.Data.ClientAppDbContext dbContext = await this.dbContextFactory.CreateDbContextAsync(default(global::System.Threading.CancellationToken));
                 await global::Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.ForEachAsync(dbContext.DownloadPackages, packageDto =>
                 {
                     // Each stored DTO becomes a Downloader.DownloadPackage through a JSON round

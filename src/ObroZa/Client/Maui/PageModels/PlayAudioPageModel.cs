@@ -98,8 +98,9 @@ public partial class PlayAudioPageModel : ObservableObject
         return port;
     }
 
-    public PlayAudioPageModel()
+    public PlayAudioPageModel(IBitDeviceCoordinator bitDeviceCoordinator)
     {
+        this.bitDeviceCoordinator = bitDeviceCoordinator;
         PageDisappearingCommand = new Command(OnPageDisappearing);
         bitDeviceCoordinator.SetSecure("");
     }
@@ -270,7 +271,7 @@ public partial class PlayAudioPageModel : ObservableObject
         }
         catch (Exception ex)
         {
-
+            exceptionHandler.Handle(ex);
         }
     }
 

@@ -100,8 +100,8 @@ public partial class PlayVideoPageModel : ObservableObject
     }
 
     /// <summary>
-    /// Every failure in loading, validation or server start is swallowed, so the page stays open
-    /// without a source.
+    /// Every failure in loading, validation or server start goes to the exception handler, and the
+    /// page stays open without a source.
     /// </summary>
     async partial void OnPageRequestChanged(ShowPageRequest value)
     {
@@ -231,6 +231,7 @@ public partial class PlayVideoPageModel : ObservableObject
             }
             catch (Exception ex)
             {
+                exceptionHandler.Handle(ex);
             }
     }
     WebServer webServer;
