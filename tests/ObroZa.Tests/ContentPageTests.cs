@@ -97,6 +97,7 @@ public class ContentPageTests
         var details = await TestApp.Get<IDataService>().GetAnalyticsDetailsById(22, 9, 0, 722);
         Assert.Equal(1, details!.OpensDetails);
         await TestApp.Reset();
+        await Assert.ThrowsAsync<HttpRequestException>(() => new HttpClient().GetAsync(page.ViewModel.Url));
         mark = TestApp.Mark();
         await TestApp.Publish(40465, Request(22, opens: 1));
         await Alerted(mark, "No more opens | All 1 opens");

@@ -78,6 +78,7 @@ public class DownloadTests
         await downloads.StopDownload(content);
         Assert.False(System.IO.File.Exists(path));
         Assert.DoesNotContain(Holder.DownloadList, h => h.GetContentId == 71);
+        Assert.DoesNotContain(Holder.PackageList, p => p.Id == 71);
         Assert.Equal("", content.DownloadStatus);
     }
 
@@ -88,7 +89,7 @@ public class DownloadTests
         var downloads = TestApp.Get<IDownloadService>();
         var content = new RioContentDto { Id = 72, ProductId = 9, DownloadUrl = server.Url + "file72.bin" };
         await downloads.ResumeDownload(content, new RioProductDto { Id = 772 });
-        await TestApp.Until(() => Holder.DownloadList.Last(h => h.GetContentId == 72).GetDownloadService.Package.Status == Downloader.DownloadStatus.Completed);
+        await TestApp.Until(() => Holder.DownloadList.Single(h => h.GetContentId == 72).GetDownloadService.Package.Status == Downloader.DownloadStatus.Completed);
         Assert.Equal(File, await System.IO.File.ReadAllBytesAsync(Path.Combine(AppConstants.DownloadsFolder!, "file72.bin")));
         Assert.Null(server.Ranges.Single());
         var mark = TestApp.Mark();

@@ -7,6 +7,7 @@ using ObroZa.Shared.Dtos.PageDtos;
 using ObroZa.Shared.Dtos.RioExam;
 using ObroZa.Shared.Services.Contracts;
 using Plugin.Maui.ScreenSecurity;
+using WebKit;
 
 namespace ObroZa.Tests;
 
@@ -69,6 +70,11 @@ public class ExamAndZoomTests
         await TestApp.Until(() => TestApp.Navigation.CurrentPage is ZoomPage);
         var page = (ZoomPage)TestApp.Navigation.CurrentPage;
         Assert.Same(meeting, ((BlazorWebView)page.Content).RootComponents[0].Parameters!["Meeting"]);
+        var webView = (WKWebView)((BlazorWebView)page.Content).Handler!.PlatformView!;
+        var policies = new List<WKNavigationActionPolicy>();
+        foreach (var type in new[] { WKNavigationType.LinkActivated, WKNavigationType.Other })
+            webView.NavigationDelegate!.DecidePolicy(webView, new() { NavigationType = type, Request = new(new("http://127.0.0.1/link")) }, new(), (policy, _) => policies.Add(policy));
+        Assert.Equal([WKNavigationActionPolicy.Cancel, WKNavigationActionPolicy.Allow], policies);
         var mark = TestApp.Mark();
         var retrieve = new ProductRetriveDto { EncZoomMeetingID = new BCCrypt().AESEncryption("123", new string('k', 32), false) };
         await TestApp.Run(() => page.ViewModel.PageRequest = new ShowPageRequest { ProductRetrive = retrieve });

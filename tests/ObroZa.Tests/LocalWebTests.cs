@@ -97,5 +97,10 @@ public class LocalWebTests
                 root.Write(Convert.ToBase64String(new byte[16]));
         var error = Assert.ThrowsAny<ArgumentException>(() => new MauiContainer2022Service().GetContentInfo(vault, "statejson"));
         Assert.Contains("key", error.Message, StringComparison.OrdinalIgnoreCase);
+        var service = new MauiContainer2022Service();
+        Assert.ThrowsAny<ArgumentException>(() => service.Open(vault, "ENCRYPTION_KEY_PLACEHOLDER"));
+        new FileStream(vault, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        Assert.ThrowsAny<ArgumentException>(() => service.GetStream(vault, "statejson"));
+        service.Close();
     }
 }

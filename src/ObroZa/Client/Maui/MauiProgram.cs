@@ -148,7 +148,7 @@ public static class MauiProgram
         {
             if (decisionHandler != null)
             {
-                decisionHandler(WebKit.WKNavigationActionPolicy.Allow, preferences);
+                decisionHandler(navigationAction.NavigationType == WebKit.WKNavigationType.LinkActivated ? WebKit.WKNavigationActionPolicy.Cancel : WebKit.WKNavigationActionPolicy.Allow, preferences);
             }
 
             if (navigationAction.NavigationType == WebKit.WKNavigationType.LinkActivated)

@@ -123,6 +123,8 @@ namespace ObroZa.Client.Maui.Services
             }
             catch (Exception ex)
             {
+                mmf.CloseVault();
+                throw;
             }
         }
 
@@ -238,6 +240,7 @@ namespace ObroZa.Client.Maui.Services
 					{
 						mss = cBFSVault.OpenFileEx(AppConstants.filejson, FileOpenMode.fmRead, true, false, true, true, 0, pwd);
 						contentinfo = JsonSerializer.Deserialize<s3jsonDto>(mss);
+						mss.Dispose();
 						cBFSVault.CloseVault();
 					}
 				}
@@ -280,7 +283,7 @@ namespace ObroZa.Client.Maui.Services
                         pss  = mmf.GetFileTagAsString("cryptstream", "pcrypt");
 
                     }
-                    var mss = mmf.OpenFileEx("app.min.ttl", FileOpenMode.fmRead, true, false, true, true, 0, pwd);
+                    using var mss = mmf.OpenFileEx("app.min.ttl", FileOpenMode.fmRead, true, false, true, true, 0, pwd);
                     RioProductDto product = JsonSerializer.Deserialize<RioProductDto>(mss);
 
                     stateStream = mmf.OpenFileEx(fsss, FileOpenMode.fmRead, true, false, true, true, 0, pwd);
@@ -290,6 +293,8 @@ namespace ObroZa.Client.Maui.Services
             {
                 mmf.CloseVault();
                 mmf.Dispose();
+                mmf = null;
+                throw;
             }
 
             return stateStream;

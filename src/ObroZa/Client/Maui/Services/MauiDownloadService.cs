@@ -114,8 +114,9 @@ public class MauiDownloadService : IDownloadService
             // is queued. Errors from the download are not caught by the try block here.
             this._handler.DownloadFile(CreateDownloadItem(contentDto)).ConfigureAwait(false);
         }
-        catch (Exception)
+        catch (Exception downloadException)
         {
+            await MainThread.InvokeOnMainThreadAsync(() => OnDownloadError(downloadException));
         }
     }
 
@@ -549,7 +550,7 @@ public class MauiDownloadService : IDownloadService
 
     /// <summary>
     /// On the first call this pauses and cancels the download, stores its package in
-    /// Holder.PackageList for ResumeDownload, and marks the content paused. When the content is
+    /// Holder.PackageList for ResumeDownload in place of any earlier one, and marks the content paused. When the content is
     /// already paused, this only drops its handler from the download list.
     /// </summary>
     public async Task PauseDownload(RioContentDto contentDto)
@@ -564,6 +565,7 @@ public class MauiDownloadService : IDownloadService
                 var downloadService = handler.GetDownloadService;
                 downloadService.Pause();
                 await downloadService.CancelTaskAsync();
+                Holder.PackageList.RemoveAll(p => p.Id.Equals(contentDto.Id));
                 Holder.PackageList.Add(handler.GetDownloadService.Package);
                 contentDto.DownloadPercentage = handler.GetDownloadService.Package.SaveProgress;
                 contentDto.DownloadStatus = Downloader.DownloadStatus.Paused.ToString();
@@ -581,7 +583,7 @@ public class MauiDownloadService : IDownloadService
     }
 
     /// <summary>
-    /// Cancels any running download, drops its handler, then waits two seconds before clearing the
+    /// Cancels any running download, drops its handler and saved package, then waits two seconds before clearing the
     /// content state and deleting the file. The deletion is started without being awaited.
     /// </summary>
     public async Task StopDownload(RioContentDto contentDto)
@@ -594,6 +596,7 @@ public class MauiDownloadService : IDownloadService
             await downloadService.CancelTaskAsync();
             Holder.DownloadList.Remove(handler);
         }
+        Holder.PackageList.RemoveAll(p => p.Id.Equals(contentDto.Id));
         contentDto.DownloadStatus = "Stopped";
         await Task.Delay(2000).ContinueWith(RemoveFileOnDelay);
         void RemoveFileOnDelay(Task task)
@@ -624,16 +627,16 @@ public class MauiDownloadService : IDownloadService
     }
 
     /// <summary>
-    /// Always registers a fresh handler in place of any existing one for this content. With a saved
-    /// package the download continues from it, without being awaited. Without one, any partial file
-    /// is deleted and the download starts over through DownloadFile.
+    /// Replaces any existing handler for this content. With a saved package a fresh handler continues
+    /// from it, without being awaited. Without one, any partial file is deleted and the download
+    /// starts over through DownloadFile, which registers its own handler.
     /// </summary>
     public async Task ResumeDownload(RioContentDto contentDto, RioProductDto productDto)
     {
         var handler = new DownloadHandler(contentDto.Id, productDto.Id);
         handler.DownloadItem = CreateDownloadItem(contentDto);
 
-        // Looks up the package by content id. The first match is used when several were saved.
+        // Looks up the package saved for this content id.
         var package = Holder.PackageList.Where(p => p.Id.Equals(contentDto.Id)).Any()
             ? Holder.PackageList.Where(p => p.Id.Equals(contentDto.Id)).First()
             : null;
@@ -652,6 +655,7 @@ public class MauiDownloadService : IDownloadService
             return;
         }
 
+        Holder.DownloadList.Remove(handler);
         await RemoveFile(contentDto);
         await DownloadFile(contentDto, productDto);
     }

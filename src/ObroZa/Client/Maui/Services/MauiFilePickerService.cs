@@ -52,7 +52,7 @@ public class MauiFilePickerService : IFilePickerService
             var customFileType = new FilePickerFileType(fileTypes);
             var options = new PickOptions
             {
-                PickerTitle = "Please select a rio file",
+                PickerTitle = title,
                 FileTypes = customFileType,
             };
 
@@ -145,7 +145,7 @@ public class MauiFilePickerService : IFilePickerService
 
             }
 
-            foreach (var file in files)
+            foreach (var file in files.Take(MaxFiles))
             {
                 result.Add(new FileDto
                 {

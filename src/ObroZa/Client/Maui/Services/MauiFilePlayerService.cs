@@ -28,7 +28,7 @@ namespace ObroZa.Client.Maui.Services
             // is disposed.
             await Task.Factory.StartNew(async () =>
             {
-                using (var server = new WebServer(HttpListenerMode.EmbedIO, url))
+                using (var server = webserver = new WebServer(HttpListenerMode.EmbedIO, url))
                 {
                     server.WithModule(new LocalWebVaultModule(containerService, LocalWebConstants.ReaderContext, filePath));
                     await server.RunAsync();
@@ -47,8 +47,7 @@ namespace ObroZa.Client.Maui.Services
             var url = string.Format(LocalWebConstants.BaseUrl, port);
             await Task.Factory.StartNew(async () =>
             {
-                // Only the video server is stored in the field, so CloseAsync can stop it; the
-                // HTML server has no such handle.
+                // The server is stored in the field, so CloseAsync can stop it.
                 using (webserver = new WebServer(HttpListenerMode.EmbedIO, url))
                 {
                     webserver.WithCors("*", "*", "*");
@@ -72,7 +71,7 @@ namespace ObroZa.Client.Maui.Services
             containerService.Open(filePath, "rb", false);
             var filename = containerService.filename;
 
-            var stream = containerService.OpenFileEx(filename, "rb");
+            using var stream = containerService.OpenFileEx(filename, "rb");
             var memorystream = new MemoryStream();
             stream.CopyTo(memorystream);
 

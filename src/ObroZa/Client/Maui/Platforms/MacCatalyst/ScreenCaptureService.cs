@@ -67,7 +67,7 @@ public class ScreenCaptureService : IScreenService
                 {
                     // Returns the display this one mirrors, or 0 when it is not a mirror.
                     var mirroredDisplay = CGDisplayMirrorsDisplay(display);
-                    if (mirroredDisplay != 0 || display == 2)
+                    if (mirroredDisplay != 0)
                     {
                         Console.WriteLine($"Video Source: {display}, Sink: {mirroredDisplay}");
                     }
