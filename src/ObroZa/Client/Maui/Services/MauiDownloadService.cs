@@ -550,8 +550,8 @@ public class MauiDownloadService : IDownloadService
 
     /// <summary>
     /// On the first call this pauses and cancels the download, stores its package in
-    /// Holder.PackageList for ResumeDownload in place of any earlier one, and marks the content paused. When the content is
-    /// already paused, this only drops its handler from the download list.
+    /// Holder.PackageList for ResumeDownload in place of any earlier one, and marks the content
+    /// paused. When the content is already paused, this only drops its handler from the download list.
     /// </summary>
     public async Task PauseDownload(RioContentDto contentDto)
     {
@@ -583,8 +583,9 @@ public class MauiDownloadService : IDownloadService
     }
 
     /// <summary>
-    /// Cancels any running download, drops its handler and saved package, then waits two seconds before clearing the
-    /// content state and deleting the file. The deletion is started without being awaited.
+    /// Cancels any running download, drops its handler and saved package, then waits two seconds
+    /// before clearing the content state and deleting the file. The deletion is started without
+    /// being awaited.
     /// </summary>
     public async Task StopDownload(RioContentDto contentDto)
     {
