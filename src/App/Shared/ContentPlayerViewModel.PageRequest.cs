@@ -33,7 +33,6 @@ public partial class ContentPlayerViewModel : ObservableObject
                     return;
                 }
 
-                IDataService service = dataService;
                 // Convert.ToInt32 throws on a non-numeric id. The catch below ends the whole
                 // handler silently, so the content never opens.
                 int contentId = Convert.ToInt32(request.Content.Id);
@@ -41,22 +40,17 @@ public partial class ContentPlayerViewModel : ObservableObject
                 // The user id is read again before each lookup. A stored value that is not numeric
                 // ends the handler in the catch.
                 string userId = await storageService.GetItem(ResourceStrings.LookupText(35939));
-                var analyticsData = await service.GetAnalytics21ById(contentId, productId, Convert.ToInt32(userId), request.Product.Id);
-                service = null;
-                Analytics = analyticsData;
+                Analytics = await dataService.GetAnalytics21ById(contentId, productId, Convert.ToInt32(userId), request.Product.Id);
                 if (Analytics == null)
                 {
                     // A missing record becomes an empty Analytics21, so AdditionalOpens and
                     // ConsumedOpens fall back to that type's defaults.
                     Analytics = new Analytics21();
                 }
-                service = dataService;
                 contentId = Convert.ToInt32(request.Content.Id);
                 productId = request.Content.ProductId;
                 userId = await storageService.GetItem(ResourceStrings.LookupText(35939));
-                var analyticsDetailsData = await service.GetAnalyticsDetailsById(contentId, productId, Convert.ToInt32(userId), request.Product.Id);
-                service = null;
-                AnalyticsDetails = analyticsDetailsData;
+                AnalyticsDetails = await dataService.GetAnalyticsDetailsById(contentId, productId, Convert.ToInt32(userId), request.Product.Id);
                 if (AnalyticsDetails == null)
                 {
                     // First open for this user and content: details start with zero opens and an
@@ -75,7 +69,6 @@ public partial class ContentPlayerViewModel : ObservableObject
                     analyticsDetails.WatchTimeInSecondsDetails = 0;
                     analyticsDetails.StartDateTimeDetails = DateTimeOffset.Now;
                     AnalyticsDetails = analyticsDetails;
-                    analyticsDetails = null;
                 }
                 string platform = DeviceInfo.Platform.ToString();
                 bool isLaptop = await deviceService.IsRunningOnLaptop();
@@ -83,8 +76,7 @@ public partial class ContentPlayerViewModel : ObservableObject
                 // The device category depends only on the laptop check; it is not assigned to the
                 // log in the shown code.
                 string deviceCategory = isLaptop == true ? ResourceStrings.LookupText(36049) : ResourceStrings.LookupText(35960);
-                AnalyticsLog21? analyticsLog = null;
-                analyticsLog = new AnalyticsLog21();
+                AnalyticsLog21 analyticsLog = new AnalyticsLog21();
                 analyticsLog.ActivationId = request.Product.Id;
                 analyticsLog.ProductId = request.Content.ProductId;
                 analyticsLog.ContentId = Convert.ToInt32(request.Content.Id);
@@ -103,7 +95,6 @@ public partial class ContentPlayerViewModel : ObservableObject
                 // on this device together give the remaining balance.
                 ValidationTracking = new ContentValidationTrackingModel(Convert.ToInt32(request.Product.SerialKeyOpens), Analytics.AdditionalOpens, Analytics.ConsumedOpens, AnalyticsDetails.OpensDetails);
                 AnalyticsLog = analyticsLog;
-                analyticsLog = null;
                 // A zero or negative balance shows the tracker's own title and message and
                 // returns. Nothing is saved, so a blocked attempt is not counted.
                 if(ValidationTracking.OpensBalanceTotal <= 0)
@@ -115,18 +106,16 @@ public partial class ContentPlayerViewModel : ObservableObject
                 {
                     // The URL is set first, so the content loads even if a save below throws. The
                     // catch then hides that failure.
-                    string url = await browsePlayerService.GetHtmlUri(request.FilePath, containerService);
-                    Url = url;
+                    Url = await filePlayerService.GetHtmlUri(request.FilePath, containerService);
                     // An open is counted only after the URL is resolved, so each successful open
                     // raises the next balance check by one.
                     AnalyticsDetails.OpensDetails = AnalyticsDetails.OpensDetails + 1;
                     AnalyticsDetails.EndDateTimeDetails = DateTimeOffset.Now;
-                    int savedDetails = await dataService.SaveAnalyticsDetails(AnalyticsDetails);
+                    await dataService.SaveAnalyticsDetails(AnalyticsDetails);
                     // StartedAt and EndedAt differ only by the time spent resolving and saving,
                     // not by watch time.
                     AnalyticsLog.EndedAt = DateTimeOffset.Now;
-                    int savedLog = await dataService.SaveAnalyticsLog(AnalyticsLog);
-                    platform = null;
+                    await dataService.SaveAnalyticsLog(AnalyticsLog);
                 }
             }
             await deviceService.SetSecure(ResourceStrings.LookupText(118));

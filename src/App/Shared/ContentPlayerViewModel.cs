@@ -63,11 +63,11 @@ public partial class ContentPlayerViewModel : ObservableObject
     [AutoInject]
     private IDataService dataService;
     [AutoInject]
-    private IFilePlayerService browsePlayerService;
+    private IFilePlayerService filePlayerService;
 
     public async Task CloseFilePlayerAsync()
     {
-        await browsePlayerService.CloseAsync();
+        await filePlayerService.CloseAsync();
     }
 
     /// <summary>

@@ -25,7 +25,7 @@ namespace App.Shared
             this.bitDeviceCoordinator = bitDeviceCoordinator;
             // The handler runs for every page that disappears, not only when the app closes, so
             // the table of downloads is rewritten each time.
-            global::Microsoft.Maui.Controls.Application.Current.PageDisappearing += new global::System.EventHandler<global::Microsoft.Maui.Controls.Page>(this.OnPageDisappearing);
+            global::Microsoft.Maui.Controls.Application.Current.PageDisappearing += this.OnPageDisappearing;
             this.InitializeComponent();
             global::ObroZa.Shared.Dtos.AppConstants.FreePort = FindFreePort();
             string serverUrl = string.Format(ResourceStrings.LookupText(40046), global::ObroZa.Shared.Dtos.AppConstants.FreePort);
@@ -41,7 +41,7 @@ namespace App.Shared
                     await server.RunAsync(default(global::System.Threading.CancellationToken));
                 }
             });
-            this.MainPage = ((global::Microsoft.Maui.Controls.Page)(new global::Microsoft.Maui.Controls.NavigationPage(mainPage)));
+            this.MainPage = new global::Microsoft.Maui.Controls.NavigationPage(mainPage);
             // This blocks the constructor until the device id is ready.
             global::ObroZa.Shared.Dtos.AppConstants.DeviceKey = bitDeviceCoordinator.GetDeviceId().GetAwaiter().GetResult();
             global::ObroZa.Shared.Dtos.AppConstants.DownloadsFolder = global::System.IO.Path.Combine(global::Microsoft.Maui.Storage.FileSystem.AppDataDirectory, ResourceStrings.LookupText(40108));
@@ -52,7 +52,7 @@ namespace App.Shared
         {
             try
             {
-                this.windowEventsService.Windowclosing();
+                this.windowEventsService.WindowClosing();
                 global::System.Collections.Generic.List<global::ObroZa.Shared.Dtos.Download.DownloadPackageDto> packages = new global::System.Collections.Generic.List<global::ObroZa.Shared.Dtos.Download.DownloadPackageDto>();
                 // Only packages strictly between 0 and 100 percent are kept, so ones not yet
                 // started and finished ones are left out of the saved set.
@@ -62,8 +62,7 @@ namespace App.Shared
                     // The JSON round trip turns each live package into a separate
                     // DownloadPackageDto, which is the type the database table stores.
                     string json = global::Newtonsoft.Json.JsonConvert.SerializeObject(package);
-                    global::ObroZa.Shared.Dtos.Download.DownloadPackageDto packageDto = ((global::ObroZa.Shared.Dtos.Download.DownloadPackageDto)(global::Newtonsoft.Json.JsonConvert.DeserializeObject(json, typeof(global::ObroZa.Shared.Dtos.Download.DownloadPackageDto))));
-                    packages.Add(packageDto);
+                    packages.Add(global::Newtonsoft.Json.JsonConvert.DeserializeObject<global::ObroZa.Shared.Dtos.Download.DownloadPackageDto>(json));
                 });
                 using global::ObroZa.Client.Core.Data.ClientAppDbContext dbContext = await this.dbContextFactory.CreateDbContextAsync(default(global::System.Threading.CancellationToken));
                 // Every stored row is removed before the new ones are added, so after this handler
@@ -73,9 +72,9 @@ namespace App.Shared
                 await global::Microsoft.EntityFrameworkCore.RelationalQueryableExtensions.ExecuteDeleteAsync(dbContext.DownloadPackages, default(global::System.Threading.CancellationToken));
                 // The delete runs directly in the database, so this first save has no tracked
                 // changes to write; the stored rows are already gone here.
-                await ((global::Microsoft.EntityFrameworkCore.DbContext)(dbContext)).SaveChangesAsync(default(global::System.Threading.CancellationToken));
-                await ((global::Microsoft.EntityFrameworkCore.DbContext)(dbContext)).AddRangeAsync(packages, default(global::System.Threading.CancellationToken));
-                await ((global::Microsoft.EntityFrameworkCore.DbContext)(dbContext)).SaveChangesAsync(default(global::System.Threading.CancellationToken));
+                await dbContext.SaveChangesAsync(default(global::System.Threading.CancellationToken));
+                await dbContext.AddRangeAsync(packages, default(global::System.Threading.CancellationToken));
+                await dbContext.SaveChangesAsync(default(global::System.Threading.CancellationToken));
                 await transaction.CommitAsync(default(global::System.Threading.CancellationToken));
             }
             catch (global::System.Exception)
@@ -103,8 +102,7 @@ namespace App.Shared
                 {
                     // Each stored DTO becomes a Downloader.DownloadPackage through a JSON round
                     // trip, so the two types have to keep matching property names.
-                    global::Downloader.DownloadPackage package = ((global::Downloader.DownloadPackage)(global::Newtonsoft.Json.JsonConvert.DeserializeObject(global::Newtonsoft.Json.JsonConvert.SerializeObject(packageDto), typeof(global::Downloader.DownloadPackage))));
-                    global::ObroZa.Client.Core.Utils.Holder.PackageList.Add(package);
+                    global::ObroZa.Client.Core.Utils.Holder.PackageList.Add(global::Newtonsoft.Json.JsonConvert.DeserializeObject<global::Downloader.DownloadPackage>(global::Newtonsoft.Json.JsonConvert.SerializeObject(packageDto)));
                 }, default(global::System.Threading.CancellationToken));
                 // base.OnStart only runs after every saved package has loaded, and it is skipped
                 // when loading throws.

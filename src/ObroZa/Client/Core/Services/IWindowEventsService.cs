@@ -3,5 +3,5 @@ namespace ObroZa.Client.Core.Services;
 public interface IWindowEventsService
 {
     event EventHandler? WindowClosed;
-    void Windowclosing();
+    void WindowClosing();
 }

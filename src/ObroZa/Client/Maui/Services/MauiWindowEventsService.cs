@@ -11,7 +11,7 @@ public class MauiWindowEventsService : IWindowEventsService
     /// <summary>
     /// Raises the event synchronously on the caller's thread.
     /// </summary>
-    public void Windowclosing()
+    public void WindowClosing()
     {
         WindowClosed?.Invoke(this, EventArgs.Empty);
     }
