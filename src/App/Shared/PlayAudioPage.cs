@@ -12,7 +12,7 @@ public partial class PlayAudioPage : ContentPage
     /// <summary>
     /// Counts timer ticks spent in the Playing state, roughly one per second of playback.
     /// </summary>
-    private int myCounter;
+    private int playingTicks;
     private long _currentProgressPositionStopWatchLog;
     private IDispatcherTimer dispatcherTimerForStopWatch;
     private readonly IRelayCommand reportCommand;
@@ -40,10 +40,10 @@ public partial class PlayAudioPage : ContentPage
             if (mediaElement.CurrentState == MediaElementState.Playing)
             {
                 _currentProgressPositionStopWatchLog = (long)(mediaElement.Position.TotalSeconds * 0.001);
-                myCounter++;
+                playingTicks++;
                 // Watch time is debited in 30-tick batches, so up to 29 played seconds since the
                 // last batch are not yet counted.
-                if (myCounter % 30 == 0)
+                if (playingTicks % 30 == 0)
                 {
                     // PerSecond debits a flat 30 seconds. Other modes scale by playback speed, so
                     // 30 ticks at 1.5x debit 45 seconds and at 0.5x debit 15.
@@ -97,7 +97,7 @@ public partial class PlayAudioPage : ContentPage
                 }
                 // Every 360 played ticks, about six minutes, the accumulated debit is saved.
                 // Because 360 is a multiple of 30, this tick has just debited.
-                if (myCounter % 360 == 0)
+                if (playingTicks % 360 == 0)
                 {
                     ViewModel.SaveAnalyticsDetailsAfter360SecondsInterval(ViewModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails);
                 }
@@ -111,14 +111,14 @@ public partial class PlayAudioPage : ContentPage
     /// Disconnecting the handler releases the native player when the page unloads. A page that was
     /// never rendered has no handler.
     /// </summary>
-    private void PlayVideoPage_Unloaded(object sender, EventArgs e)
+    private void PlayAudioPage_Unloaded(object sender, EventArgs e)
     {
         ViewModel.OnPageDisappearing();
         dispatcherTimerForStopWatch.Stop();
-        var mediaCellHandler = mediaElement.Handler;
-        if (mediaCellHandler is null)
+        var mediaElementHandler = mediaElement.Handler;
+        if (mediaElementHandler is null)
             return;
-        mediaCellHandler.DisconnectHandler();
+        mediaElementHandler.DisconnectHandler();
     }
 
     protected override bool OnBackButtonPressed()

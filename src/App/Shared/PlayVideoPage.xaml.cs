@@ -11,7 +11,7 @@ public partial class PlayVideoPage : ContentPage
     /// Counts only the one-second ticks on which the player was in the Playing state, so pauses and
     /// buffering do not advance the 30- and 360-tick steps.
     /// </summary>
-    int _tickVal;
+    int _playingTicks;
     long _cumulativeSeconds;
     private IDispatcherTimer _timer;
     IScreenSecurity _screenSecurity;
@@ -48,13 +48,11 @@ public partial class PlayVideoPage : ContentPage
             {
                 _cumulativeSeconds = (long)(videoPlayer.Position.TotalSeconds * 0.001);
 
-                _tickVal++;
+                _playingTicks++;
                 // Debits happen every 30th playing tick, so time played since the last step is not
                 // counted if the page closes before the next step.
-                if (_tickVal % 30 == 0)
+                if (_playingTicks % 30 == 0)
                 {
-                    _ = _tickVal % 10;
-
                     // Minute-based content is always debited a flat 30 seconds, whatever the
                     // playback speed.
                     if (PageModel.ContentValidationTrackingModel.EWatchTimeType == EWatchTimeType.WatchTimeInMinutes)
@@ -68,10 +66,10 @@ public partial class PlayVideoPage : ContentPage
                         // Other content is debited by playback speed. At 1.5x this is 45 seconds.
                         // Convert.ToInt32 rounds halves to even, so 1.25x gives 38 and 0.75x gives
                         // 22.
-                        int terminate30SecCalCount = Convert.ToInt32(30 * videoPlayer.Speed);
-                        PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails += terminate30SecCalCount;
-                        PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct += terminate30SecCalCount;
-                        PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog += terminate30SecCalCount;
+                        int speedAdjustedDebit = Convert.ToInt32(30 * videoPlayer.Speed);
+                        PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails += speedAdjustedDebit;
+                        PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct += speedAdjustedDebit;
+                        PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog += speedAdjustedDebit;
                     }
                     // The product allowance is checked first and only when a product credit
                     // exists. The total balance is checked only if the product check did not stop
@@ -108,7 +106,7 @@ public partial class PlayVideoPage : ContentPage
                 }
                 // This runs every 360 playing ticks, which is six minutes of playback. It is not
                 // tied to wall-clock time.
-                if (_tickVal % 360 == 0)
+                if (_playingTicks % 360 == 0)
                 {
                     PageModel.SaveAnalyticsDetailsAfter360SecondsInterval(PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails);
                 }

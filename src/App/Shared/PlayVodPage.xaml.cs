@@ -8,9 +8,8 @@ namespace App.Shared;
 
 public partial class PlayVodPage : ContentPage
 {
-    int _tickVal;
+    int _playingTicks;
     long _cumulativeSeconds;
-    int _terminate30SecCalCount;
     private IDispatcherTimer _timer;
     IScreenSecurity _screenSecurity;
     private readonly IRelayCommand _backCommand;
@@ -83,11 +82,9 @@ public partial class PlayVodPage : ContentPage
                 // debited.
                 _cumulativeSeconds = (long)(videoPlayer.Position.TotalSeconds * 0.001);
 
-                _tickVal++;
-                if (_tickVal % 30 == 0)
+                _playingTicks++;
+                if (_playingTicks % 30 == 0)
                 {
-                    _ = _tickVal % 10;
-
                     if (PageModel.ContentValidationTrackingModel.EWatchTimeType == EWatchTimeType.WatchTimeInMinutes)
                     {
                         PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails += 30;
@@ -99,10 +96,10 @@ public partial class PlayVodPage : ContentPage
                         // The speed-adjusted debit rounds with Convert.ToInt32, which rounds
                         // halves to even. At 1.5x the debit is 45 seconds, and at 0.75x it is 22
                         // seconds.
-                        int terminate30SecCalCount = Convert.ToInt32(30 * videoPlayer.Speed);
-                        PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails += terminate30SecCalCount;
-                        PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct += terminate30SecCalCount;
-                        PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog += terminate30SecCalCount;
+                        int speedAdjustedDebit = Convert.ToInt32(30 * videoPlayer.Speed);
+                        PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitFromAnalyticsDetails += speedAdjustedDebit;
+                        PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForProduct += speedAdjustedDebit;
+                        PageModel.ContentValidationTrackingModel.WatchTimeInSecondsDebitForAnalyticsLog += speedAdjustedDebit;
                     }
                     // The product limit applies only when a product credit is set. If it triggers,
                     // the total-balance check is skipped for that tick.
@@ -139,7 +136,7 @@ public partial class PlayVodPage : ContentPage
                 }
                 // Every 360 playing ticks the details debit is saved. This happens on a background
                 // task that is not awaited, so the tick handler does not block on the save.
-                if (_tickVal % 360 == 0)
+                if (_playingTicks % 360 == 0)
                 {
                     Task.Run(async () =>
                     {
