@@ -22,7 +22,7 @@ namespace ObroZa.Client.Maui.PageModels
         public readonly IStorageService _settingsService;
         [ObservableProperty]
         ActiveExamDetailsDto examDetails;
-        public int examattemptId { get; set; }
+        public int ExamAttemptId { get; set; }
 
         /// <summary>
         /// Runs when ExamDetails is assigned; a null value is ignored.
@@ -48,16 +48,14 @@ namespace ObroZa.Client.Maui.PageModels
             {
                 // Picks the lowest Id among attempts whose EStatus is neither 7 nor 8; with none
                 // left the result is 0, and no link is built.
-                examattemptId = this.ExamDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus != 8 && x.EStatus != 7).Any()
+                ExamAttemptId = this.ExamDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus != 8 && x.EStatus != 7).Any()
                     ? this.ExamDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus != 8 && x.EStatus != 7).Min(x => x.Id)
                     : 0;
                 // Url keeps its previous value when no attempt qualifies, so the page does not
                 // navigate anywhere new.
-                if (examattemptId != 0)
+                if (ExamAttemptId != 0)
                 {
-                    var atoken = await this._authTokenProvider.GetAccessTokenAsync();
-
-                    var authtoken = atoken;
+                    var authToken = await this._authTokenProvider.GetAccessTokenAsync();
                     var recId = await this._settingsService.GetItem("recId");
                     // Convert.ToInt32 gives 0 for a null stored value and throws on text that is
                     // not a number.
@@ -71,7 +69,7 @@ namespace ObroZa.Client.Maui.PageModels
                     // Placeholder indexes are out of order: at takes authtoken ({2}), rt takes
                     // recordType ({1}), id is contentId, st is productId and ex is the chosen
                     // attempt. Keep each index paired with its query key when editing.
-                    this.Url = string.Format("{0}?at={2}&rt={1}&id={3}&st={4}&ex={5}", host, recordType, authtoken, contentId, productId, examattemptId);
+                    this.Url = string.Format("{0}?at={2}&rt={1}&id={3}&st={4}&ex={5}", host, recordType, authToken, contentId, productId, ExamAttemptId);
                 }
             }
             catch (Exception ex)
@@ -93,10 +91,9 @@ namespace ObroZa.Client.Maui.PageModels
         }
         public async Task<string> ShowReport()
         {
-            var result = "";
             // The report uses the highest Id among attempts with EStatus 1 or 8, and falls back to
             // 0 when there are none.
-            var listexamList = this.ExamDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus == 1 || x.EStatus == 8).Any()
+            var reportAttemptId = this.ExamDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus == 1 || x.EStatus == 8).Any()
                 ? this.ExamDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus == 1 || x.EStatus == 8).Max(x => x.Id)
                 : 0;
             var atoken = await this._authTokenProvider.GetAccessTokenAsync();
@@ -105,8 +102,7 @@ namespace ObroZa.Client.Maui.PageModels
             int recordId = Convert.ToInt32(recId);
             string recordType = recordId.ToString();
             string host = "https://play.exams.example/app/examreport";
-            result = string.Format("{0}?at={2}&rt={1}&ex={3}", host, recordType, token, listexamList);
-            return result;
+            return string.Format("{0}?at={2}&rt={1}&ex={3}", host, recordType, token, reportAttemptId);
         }
     }
 }

@@ -9,6 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 using ObroZa.Client.Core.Resources.Languages;
 using ObroZa.Client.Core.Services.Contracts;
 using ObroZa.Client.Maui.LocalWeb;
+using ObroZa.Shared.Constants;
 using ObroZa.Shared.Dtos;
 using ObroZa.Shared.Dtos.PageDtos;
 using ObroZa.Shared.Services.Contracts;
@@ -130,21 +131,19 @@ public partial class PlayAudioPageModel : ObservableObject
                 // server is started.
                 if (CurrentProduct.IsExpired)
                 {
-                    string expireproduct = string.Format(AppResources.product_is_expired_message, pageRequest.Product.Name);
-                    await Application.Current!.MainPage!.DisplayAlert(AppResources.product_expire_message, expireproduct, AppResources.Close);
+                    string expiredMessage = string.Format(AppResources.product_is_expired_message, pageRequest.Product.Name);
+                    await Application.Current!.MainPage!.DisplayAlert(AppResources.product_expire_message, expiredMessage, AppResources.Close);
                 }
                 else
                 {
 
-                    IDataService dataService = _dataService;
                     // Convert.ToInt32 returns 0 for a null string and throws on non-numeric text.
                     // Any exception ends the whole method in the catch below, so nothing plays.
                     int contentId = System.Convert.ToInt32(CurrentContent.Id);
-                    int tenantId = System.Convert.ToInt32(CurrentProduct.ProductId);
+                    int productId = System.Convert.ToInt32(CurrentProduct.ProductId);
 
-                    string userid = await storageService.GetItem("userId");
-                    Analytics21 analytics21 = await dataService.GetAnalytics21ById(contentId, tenantId, System.Convert.ToInt32(userid), CurrentProduct.Id);
-                    this.Analytics21 = analytics21;
+                    string userId = await storageService.GetItem(RioConstants.UserIdStorageKey);
+                    this.Analytics21 = await _dataService.GetAnalytics21ById(contentId, productId, System.Convert.ToInt32(userId), CurrentProduct.Id);
                     // When no record exists, an empty one is used so that the balance calculation
                     // below still has values to read.
                     if (this.Analytics21 == null)
@@ -152,13 +151,11 @@ public partial class PlayAudioPageModel : ObservableObject
                         this.Analytics21 = new Analytics21();
                     }
 
-                    dataService = _dataService;
                     int currentContentId = System.Convert.ToInt32(CurrentContent.Id);
-                    int currentTenantId = System.Convert.ToInt32(CurrentProduct.ProductId);
+                    int currentProductId = System.Convert.ToInt32(CurrentProduct.ProductId);
 
-                    string currentUserid = await storageService.GetItem("userId");
-                    var analyticsDetails21 = await dataService.GetAnalyticsDetailsById(currentContentId, currentTenantId, System.Convert.ToInt32(currentUserid), CurrentProduct.Id);
-                    this.AnalyticsDetails21 = analyticsDetails21;
+                    string currentUserId = await storageService.GetItem(RioConstants.UserIdStorageKey);
+                    this.AnalyticsDetails21 = await _dataService.GetAnalyticsDetailsById(currentContentId, currentProductId, System.Convert.ToInt32(currentUserId), CurrentProduct.Id);
                     // A new details record starts with zero opens and zero watch time, with the
                     // start time taken now. SyncId stays empty until the record is synced.
                     if (this.AnalyticsDetails21 == null)
@@ -170,7 +167,7 @@ public partial class PlayAudioPageModel : ObservableObject
                             ProductId = CurrentContent.ProductId,
                             ContentId = System.Convert.ToInt32(CurrentContent.Id),
                             TenantId = System.Convert.ToInt32(CurrentProduct.TenantId),
-                            UserId = System.Convert.ToInt32(await storageService.GetItem("userId")),
+                            UserId = System.Convert.ToInt32(await storageService.GetItem(RioConstants.UserIdStorageKey)),
                             OpensDetails = 0,
                             WatchTimeInSecondsDetails = 0,
                             StartDateTimeDetails = DateTime.Now
@@ -187,9 +184,9 @@ public partial class PlayAudioPageModel : ObservableObject
 
                     // The log entry begins unsynced, with SyncDate at MinValue and a loopback
                     // address as its IP.
-                    AnalyticsLog21 analyticsLog21 = new()
+                    this.AnalyticsLog21 = new()
                     {
-                        UserId = System.Convert.ToInt32(await storageService.GetItem("userId")),
+                        UserId = System.Convert.ToInt32(await storageService.GetItem(RioConstants.UserIdStorageKey)),
                         StartedAt = DateTimeOffset.Now,
                         ContentId = System.Convert.ToInt32(CurrentContent.Id),
                         ContentKey = CurrentContent.ContentKey,
@@ -205,10 +202,9 @@ public partial class PlayAudioPageModel : ObservableObject
                         DeviceType = currentDeviceType,
                         PublicIpAddress = "127.0.0.1"
                     };
-                    this.AnalyticsLog21 = analyticsLog21;
 
 
-                    long walkTroughId = await dataService.WatchTimeInSecondsDebitForProductByActivationId(CurrentProduct.Id);
+                    long watchTimeDebitForProduct = await _dataService.WatchTimeInSecondsDebitForProductByActivationId(CurrentProduct.Id);
                     // The argument order must match the constructor: opens values first, then the
                     // watch-time values, the allowed duration, 0 and the watch-time type.
                     this.ContentValidationTrackingModel = new ContentValidationTrackingModel
@@ -235,7 +231,7 @@ public partial class PlayAudioPageModel : ObservableObject
                     {
                         var port = GetAvailablePort();
 
-                        string Url = "http://localhost:" + port + "/";
+                        string url = "http://localhost:" + port + "/";
 
                         // StartNew with an async lambda returns a Task<Task>. Awaiting it only
                         // waits until the lambda reaches its first await, so RunAsync keeps
@@ -247,7 +243,7 @@ public partial class PlayAudioPageModel : ObservableObject
                                     // The using block disposes the server once RunAsync returns.
                                     // _server still holds the instance so OnPageDisappearing can
                                     // dispose it and stop the server.
-                                    using (_server = new WebServer(HttpListenerMode.EmbedIO, Url))
+                                    using (_server = new WebServer(HttpListenerMode.EmbedIO, url))
                                     {
                                         // The module serves the file under "/stream", and Source
                                         // below must use the same path.
@@ -260,7 +256,7 @@ public partial class PlayAudioPageModel : ObservableObject
 
                         // Source is set right after the server task has been started. The short
                         // delay gives the listener time to accept the player's first request.
-                        this.Source = Url + "stream";
+                        this.Source = url + "stream";
                         //wait on local web server to come up...
                         await Task.Delay(100);
 

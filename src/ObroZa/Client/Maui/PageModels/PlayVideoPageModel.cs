@@ -45,7 +45,7 @@ public partial class PlayVideoPageModel : ObservableObject
     private IDataService _dataService;
 
     [AutoInject]
-    private IFilePlayerService _videoStreamingService;
+    private IFilePlayerService _filePlayerService;
 
     [ObservableProperty]
     MediaElementState _mediaElementState;
@@ -119,10 +119,10 @@ public partial class PlayVideoPageModel : ObservableObject
                         await Application.Current.MainPage.DisplayAlert(RioTexts.Expired, subMessage, RioTexts.OK);
                         return;
                     }
-                    var undeletedContentId = Convert.ToInt32(CurrentContent.Id);
-                    var undeletedActivationId = Convert.ToInt32(CurrentProduct.ProductId);
-                    var UserId = Convert.ToInt32(await _storageService.GetItem(RioConstants.UserIdStorageKey));
-                    Analytics21 = await _dataService.GetAnalytics21ById(undeletedContentId, undeletedActivationId, UserId, CurrentProduct.Id);
+                    var contentId = Convert.ToInt32(CurrentContent.Id);
+                    var productId = Convert.ToInt32(CurrentProduct.ProductId);
+                    var userId = Convert.ToInt32(await _storageService.GetItem(RioConstants.UserIdStorageKey));
+                    Analytics21 = await _dataService.GetAnalytics21ById(contentId, productId, userId, CurrentProduct.Id);
 
                     // A missing record is replaced by a default instance, so the tracking model
                     // below can still read its opens and watch-time fields.
@@ -131,10 +131,10 @@ public partial class PlayVideoPageModel : ObservableObject
                         Analytics21 = new();
                     }
 
-                    undeletedActivationId = Convert.ToInt32(CurrentContent.Id);
-                    undeletedContentId = Convert.ToInt32(CurrentProduct.ProductId);
-                    UserId = Convert.ToInt32(await _storageService.GetItem(RioConstants.UserIdStorageKey));
-                    AnalyticsDetails21 = await _dataService.GetAnalyticsDetailsById(undeletedActivationId, undeletedContentId, UserId, CurrentProduct.Id);
+                    contentId = Convert.ToInt32(CurrentContent.Id);
+                    productId = Convert.ToInt32(CurrentProduct.ProductId);
+                    userId = Convert.ToInt32(await _storageService.GetItem(RioConstants.UserIdStorageKey));
+                    AnalyticsDetails21 = await _dataService.GetAnalyticsDetailsById(contentId, productId, userId, CurrentProduct.Id);
 
                     // A first viewing starts from zero opens and zero watch time, with an empty
                     // SyncId.
@@ -155,7 +155,7 @@ public partial class PlayVideoPageModel : ObservableObject
                     }
 
                     var deviceType = DeviceInfo.DeviceType.ToString();
-                    var ideom = (await _bitDeviceCoordinator.IsRunningOnLaptop()) ? RioConstants.Laptop : RioConstants.Phone;
+                    var idiom = (await _bitDeviceCoordinator.IsRunningOnLaptop()) ? RioConstants.Laptop : RioConstants.Phone;
 
                     // A new log entry is created for every request. It is marked unsynced, with
                     // the minimum date as its sync date.
@@ -172,11 +172,11 @@ public partial class PlayVideoPageModel : ObservableObject
                         Sync = false,
                         SyncDate = DateTimeOffset.MinValue,
                         DeviceName = DeviceInfo.Name,
-                        DeviceIdeom = ideom,
+                        DeviceIdeom = idiom,
                         DeviceType = deviceType,
                         PublicIpAddress = "",
                     };
-                    var opensPerProduct = await _dataService.WatchTimeInSecondsDebitForProductByActivationId(CurrentProduct.Id);
+                    var watchTimeDebitForProduct = await _dataService.WatchTimeInSecondsDebitForProductByActivationId(CurrentProduct.Id);
                     // The argument order must match the ContentValidationTrackingModel
                     // constructor. Both the serial-key values and the stored analytics feed the
                     // balance checked below.
@@ -198,7 +198,7 @@ public partial class PlayVideoPageModel : ObservableObject
                     if (ContentValidationTrackingModel.OpensBalanceTotal > 0)
                     {
                         var port = MainApp.FindFreePort();
-                        string localUrl = $"http://127.0.0.1:{port}";
+                        string localUrl = string.Format(LocalWebConstants.BaseUrl, port);
                         // Once the server is disposed, the using declaration disposes it again
                         // when RunAsync ends.
                         await Task.Factory.StartNew(async () =>
@@ -210,7 +210,7 @@ public partial class PlayVideoPageModel : ObservableObject
                             using var server = webServer = new WebServer(HttpListenerMode.EmbedIO, localUrl);
                             // Requests under "/LocalVaultVideos" are answered from the container
                             // service, using the file path from the page request.
-                            webServer.WithModule(new LocalVideoVaultModule(_containerService, "/LocalVaultVideos", value.FilePath));
+                            webServer.WithModule(new LocalVideoVaultModule(_containerService, LocalVideoConstants.ReaderContext, value.FilePath));
                             await webServer.RunAsync();
                             await Task.Delay(1);
                         });

@@ -110,30 +110,28 @@ public partial class PlayVodPageModel : ObservableObject
     {
         // Looks up stored totals by content, product, the signed-in principal and activation. A
         // missing row becomes an empty record, so the checks below still get values.
-        var analytics21 = await _localDataService.GetAnalytics21ById(
+        Analytics21 = await _localDataService.GetAnalytics21ById(
                 Convert.ToInt32(CurrentContent.Id.Value)
                 , Convert.ToInt32(CurrentProduct.ProductId)
                 , Convert.ToInt32(await _settingsService.GetItem(AppConstants.SETTINGS_PRINCIPALID_KEYNAME))
                 , CurrentProduct.Id);
-        Analytics21 = analytics21;
         if (Analytics21 == null)
         {
             Analytics21 = new();
         }
 
 
-        var analyticsDetails21 = await _localDataService.GetAnalyticsDetailsById(
+        AnalyticsDetails21 = await _localDataService.GetAnalyticsDetailsById(
             Convert.ToInt32(CurrentContent.Id.Value),
             Convert.ToInt32(CurrentProduct.ProductId),
             Convert.ToInt32(await _settingsService.GetItem(AppConstants.SETTINGS_PRINCIPALID_KEYNAME)),
             CurrentProduct.Id
             );
-        AnalyticsDetails21 = analyticsDetails21;
         // With no stored details for this content, the session starts from zero opens and zero
         // watch time, stamped with the current start time.
-        if (analyticsDetails21 == null)
+        if (AnalyticsDetails21 == null)
         {
-            AnalyticsDetails21 analyticsDetails2101 = new AnalyticsDetails21()
+            AnalyticsDetails21 = new AnalyticsDetails21()
             {
                 ContentId = CurrentContent.Id.Value,
                 TenantId = Convert.ToInt32(CurrentProduct.TenantId),
@@ -145,17 +143,16 @@ public partial class PlayVodPageModel : ObservableObject
                 WatchTimeInSecondsDetails = 0,
                 StartDateTimeDetails = DateTimeOffset.Now,
             };
-            AnalyticsDetails21 = analyticsDetails2101;
         }
 
 
 
-        string DeviceType = await _deviceService.GetDeviceType();
+        string deviceType = await _deviceService.GetDeviceType();
         bool isRunningOnLaptop = await _deviceService.IsRunningOnLaptop();
         string deviceIdeom = isRunningOnLaptop ? AppResources.desktop : AppResources.mobile;
         // A fresh log record is built on every call, so each viewing session gets its own entry.
         // Sync is false and SyncId is empty until a sync stamps them.
-        AnalyticsLog21 analyticsLog2101 = new AnalyticsLog21()
+        AnalyticsLog21 = new AnalyticsLog21()
         {
             ContentId = Convert.ToInt32(CurrentContent.Id.Value),
             ActivationId = CurrentProduct.Id,
@@ -166,13 +163,12 @@ public partial class PlayVodPageModel : ObservableObject
             StartedAt = DateTimeOffset.Now,
             DeviceName = Environment.MachineName,
             DeviceIdeom = deviceIdeom,
-            DeviceType = DeviceType,
+            DeviceType = deviceType,
             Sync = false,
             SyncId = Guid.Empty,
             SyncDate = DateTimeOffset.MinValue,
             PublicIpAddress = UriHelper.GetIpAddress()
         };
-        AnalyticsLog21 = analyticsLog2101;
 
         // This watch time is debited across the whole activation, not just this content. It feeds
         // the product-wide limit in the model below.

@@ -43,25 +43,25 @@ namespace ObroZa.Client.Maui.PageModels
             }
         }
         [RelayCommand]
-        private void NavigateBack(WebView mywebview)
+        private void NavigateBack(WebView webView)
         {
-            if (mywebview.CanGoBack)
+            if (webView.CanGoBack)
             {
-                mywebview.GoBack();
+                webView.GoBack();
             }
         }
         [RelayCommand]
-        private void NavigateForward(WebView mywebview)
+        private void NavigateForward(WebView webView)
         {
-            if (mywebview.CanGoForward)
+            if (webView.CanGoForward)
             {
-                mywebview.GoForward();
+                webView.GoForward();
             }
         }
         [RelayCommand]
-        private void RefreshPage(WebView mywebview)
+        private void RefreshPage(WebView webView)
         {
-            mywebview.Reload();
+            webView.Reload();
         }
 
         private string GetSaltText()
@@ -77,7 +77,7 @@ namespace ObroZa.Client.Maui.PageModels
         [RelayCommand]
         async partial void OnPageRequestChanging(ShowPageRequest value)
         {
-            string salt_text = GetSaltText();
+            string saltText = GetSaltText();
 
             try
             {
@@ -91,15 +91,15 @@ namespace ObroZa.Client.Maui.PageModels
                     SelectedProduct = value.Product;
                     SelectedProductRetrieve = value.ProductRetrive;
 
-                    BCCrypt myeneUtils = new BCCrypt();
+                    BCCrypt crypt = new BCCrypt();
                     // Both values are decrypted with the same salt text. A failure in either one
                     // skips the name, e-mail and SetSecure steps and shows an alert.
-                    string meetingIDDcrypt = myeneUtils.AESDecryption(SelectedProductRetrieve.EncZoomMeetingID, salt_text, false);
-                    string meetingPasswordDecrypt = myeneUtils.AESDecryption(SelectedProductRetrieve.EncZoomMeetingPassword, salt_text, false);
+                    string meetingNumber = crypt.AESDecryption(SelectedProductRetrieve.EncZoomMeetingID, saltText, false);
+                    string meetingPassword = crypt.AESDecryption(SelectedProductRetrieve.EncZoomMeetingPassword, saltText, false);
 
                    
-                    MeetingRequest.MeetingNumber = meetingIDDcrypt;
-                    MeetingRequest.MeetingPassword = meetingPasswordDecrypt;
+                    MeetingRequest.MeetingNumber = meetingNumber;
+                    MeetingRequest.MeetingPassword = meetingPassword;
 
                     // MeetingRequest is changed in place, so no change notification is raised for
                     // the MeetingRequest property itself.
