@@ -12,80 +12,80 @@ namespace ObroZa.Client.Maui.Services
     public class MauiContainer2022Service : IContainerService
 	{
 		
-		private Cbvault mmf;
+		private Cbvault vault;
 
 		public bool Active
 		{
-			get { return mmf.Active; }
+			get { return vault.Active; }
 		}
 
-		public long contentid => mmf.GetFileTagAsNumber("statejson", "contentid");
+		public long contentid => vault.GetFileTagAsNumber("statejson", "contentid");
 
-		public string contentname => mmf.GetFileTagAsString("statejson", "contentname");
+		public string contentname => vault.GetFileTagAsString("statejson", "contentname");
 
-		public string contenttitle => mmf.GetFileTagAsString("statejson", "contenttitle");
+		public string contenttitle => vault.GetFileTagAsString("statejson", "contenttitle");
         
-		public long sortorder=> mmf.GetFileTagAsNumber("statejson", "sortorder");
+		public long sortorder=> vault.GetFileTagAsNumber("statejson", "sortorder");
 		
-		public long contentkey  => mmf.GetFileTagAsNumber("statejson", "contentkey");
+		public long contentkey  => vault.GetFileTagAsNumber("statejson", "contentkey");
 
-		public long contenttype => mmf.GetFileTagAsNumber("statejson", "contenttype");
+		public long contenttype => vault.GetFileTagAsNumber("statejson", "contenttype");
 
-		public string filename => mmf.GetFileTagAsString("statejson", "filename");
+		public string filename => vault.GetFileTagAsString("statejson", "filename");
 
-		public long contentsize => mmf.GetFileTagAsNumber("statejson", "contentsize");
+		public long contentsize => vault.GetFileTagAsNumber("statejson", "contentsize");
 
-		public string extension => mmf.GetFileTagAsString("statejson", "extension");
+		public string extension => vault.GetFileTagAsString("statejson", "extension");
 		
-		public string imageurl => mmf.GetFileTagAsString("statejson", "imageurl");
+		public string imageurl => vault.GetFileTagAsString("statejson", "imageurl");
 
-		public long durationinseconds => mmf.GetFileTagAsNumber("statejson", "durationinseconds");
+		public long durationinseconds => vault.GetFileTagAsNumber("statejson", "durationinseconds");
 
-        public string mimetype => mmf.GetFileTagAsString("statejson", "mimetype");
+        public string mimetype => vault.GetFileTagAsString("statejson", "mimetype");
 		
-		public string displayname => mmf.GetFileTagAsString("statejson", "displayname");
+		public string displayname => vault.GetFileTagAsString("statejson", "displayname");
 
-		public long publisherid => mmf.GetFileTagAsNumber("statejson", "publisherid");
+		public long publisherid => vault.GetFileTagAsNumber("statejson", "publisherid");
 
-		public string publishername => mmf.GetFileTagAsString("statejson", "publishername");
+		public string publishername => vault.GetFileTagAsString("statejson", "publishername");
 
-		public string publisheremail => mmf.GetFileTagAsString("statejson", "publisheremail");
+		public string publisheremail => vault.GetFileTagAsString("statejson", "publisheremail");
 		
-		public bool allowedsecondscreen => mmf.GetFileTagAsBoolean("statejson", "allowedsecondscreen");
+		public bool allowedsecondscreen => vault.GetFileTagAsBoolean("statejson", "allowedsecondscreen");
 
-		public DateTimeOffset encryptiondate => mmf.GetFileTagAsDateTime("statejson", "encryptiondate");
+		public DateTimeOffset encryptiondate => vault.GetFileTagAsDateTime("statejson", "encryptiondate");
 
-		public long contentlength => mmf.GetFileTagAsNumber("statejson", "contentlength");
+		public long contentlength => vault.GetFileTagAsNumber("statejson", "contentlength");
 		
-		public long productid => mmf.GetFileTagAsNumber("statejson", "productid");
+		public long productid => vault.GetFileTagAsNumber("statejson", "productid");
 
-		public long productcode => mmf.GetFileTagAsNumber("statejson", "productcode");
+		public long productcode => vault.GetFileTagAsNumber("statejson", "productcode");
 
-		public string productname => mmf.GetFileTagAsString("statejson", "productname");
+		public string productname => vault.GetFileTagAsString("statejson", "productname");
 
-		public string contactname => mmf.GetFileTagAsString("statejson", "contactname");
+		public string contactname => vault.GetFileTagAsString("statejson", "contactname");
 		
-		public string contactmobile => mmf.GetFileTagAsString("statejson", "contactmobile");
+		public string contactmobile => vault.GetFileTagAsString("statejson", "contactmobile");
 
-		public string contactemail => mmf.GetFileTagAsString("statejson", "contactemail");
+		public string contactemail => vault.GetFileTagAsString("statejson", "contactemail");
 		
-		public long eopens => mmf.GetFileTagAsNumber("statejson", "eopens");
+		public long eopens => vault.GetFileTagAsNumber("statejson", "eopens");
 
-		public long ewatchtime => mmf.GetFileTagAsNumber("statejson", "ewatchtime");
+		public long ewatchtime => vault.GetFileTagAsNumber("statejson", "ewatchtime");
 
-		public long evalidity => mmf.GetFileTagAsNumber("statejson", "evalidity");
+		public long evalidity => vault.GetFileTagAsNumber("statejson", "evalidity");
 
-		public long opens => mmf.GetFileTagAsNumber("statejson", "opens");
+		public long opens => vault.GetFileTagAsNumber("statejson", "opens");
 
-		public string watchtime => mmf.GetFileTagAsString("statejson", "watchtime");
+		public string watchtime => vault.GetFileTagAsString("statejson", "watchtime");
 
-		public long validity => mmf.GetFileTagAsNumber("statejson", "validity");
+		public long validity => vault.GetFileTagAsNumber("statejson", "validity");
 		
-		public long validityindays => mmf.GetFileTagAsNumber("statejson", "validityindays");
+		public long validityindays => vault.GetFileTagAsNumber("statejson", "validityindays");
 		
-		public long tenantid => mmf.GetFileTagAsNumber("statejson", "tenantid");
+		public long tenantid => vault.GetFileTagAsNumber("statejson", "tenantid");
 
-		public long revision => mmf.FileTagExists("shapes", 0, "revision") ? mmf.GetFileTagAsNumber("shapes", "revision") : 0;
+		public long revision => vault.FileTagExists("shapes", 0, "revision") ? vault.GetFileTagAsNumber("shapes", "revision") : 0;
 		
 		public void Init(string key)
 		{
@@ -98,32 +98,31 @@ namespace ObroZa.Client.Maui.Services
             {
                 if (key != "ENCRYPTION_KEY_PLACEHOLDER")
                     return;
-                mmf = new Cbvault();
-                mmf.RuntimeLicense = AppConstants.RuntimeLicense22;
-                mmf.VaultFile = filePath;
-                mmf.PathSeparator = '\\';
-                mmf.UseAccessTime = false;
-                mmf.ReadOnly = readOnly;
-                mmf.VaultEncryption = VaultEncryptionKind.veAES256;
-                mmf.OpenVault(OpenVaultMode.fmReadWrite, 0);
+                vault = new Cbvault();
+                vault.RuntimeLicense = AppConstants.RuntimeLicense22;
+                vault.VaultFile = filePath;
+                vault.PathSeparator = '\\';
+                vault.UseAccessTime = false;
+                vault.ReadOnly = readOnly;
+                vault.VaultEncryption = VaultEncryptionKind.veAES256;
+                vault.OpenVault(OpenVaultMode.fmReadWrite, 0);
                 string pwd = string.Empty;
-                using (var mss = mmf.OpenRootData())
+                using (var rootData = vault.OpenRootData())
                 {
-                    byte[] b = new byte[mss.Length];
-                    mss.Read(b, 0, (int)mss.Length);
-                    string s = System.Text.Encoding.UTF8.GetString(b);
-                    BCCrypt bcc = new BCCrypt();
-                    pwd = bcc.AESDecryption(s, "ROOT_DATA_KEY_PLACEHOLDER", false);
+                    byte[] rootDataBytes = new byte[rootData.Length];
+                    rootData.Read(rootDataBytes, 0, (int)rootData.Length);
+                    string encryptedPassword = System.Text.Encoding.UTF8.GetString(rootDataBytes);
+                    BCCrypt crypt = new BCCrypt();
+                    pwd = crypt.AESDecryption(encryptedPassword, "ROOT_DATA_KEY_PLACEHOLDER", false);
                 }
-                if (mmf.CheckVaultPassword(pwd))
+                if (vault.CheckVaultPassword(pwd))
                 {
-                    mmf.VaultPassword = pwd;
-                    _ = mmf.Active;
+                    vault.VaultPassword = pwd;
                 }
             }
             catch (Exception ex)
             {
-                mmf.CloseVault();
+                vault.CloseVault();
                 throw;
             }
         }
@@ -134,7 +133,7 @@ namespace ObroZa.Client.Maui.Services
 			{
 				return new MemoryStream();
 			}
-			return mmf.OpenFile(fileName, FileOpenMode.fmRead, true, false, password);
+			return vault.OpenFile(fileName, FileOpenMode.fmRead, true, false, password);
 		}
 
 		public Stream OpenFileEx(string fileName, string key)
@@ -143,19 +142,19 @@ namespace ObroZa.Client.Maui.Services
 			{
 				return new MemoryStream();
 			}
-			return mmf.OpenFileEx(fileName, FileOpenMode.fmRead, true, false, false, true, 0, "");
+			return vault.OpenFileEx(fileName, FileOpenMode.fmRead, true, false, false, true, 0, "");
 		}
 
 		public Stream CreateFileEx(string fileName)
 		{
-			return mmf.OpenFileEx(fileName, FileOpenMode.fmCreate, false, true, true, true, 0, "");
+			return vault.OpenFileEx(fileName, FileOpenMode.fmCreate, false, true, true, true, 0, "");
 		}
 
 		public bool FileExists(string fileName)
 		{
-			if (mmf.Active)
+			if (vault.Active)
 			{
-				return mmf.FileExists(fileName);
+				return vault.FileExists(fileName);
 			}
 			return false;
         }
@@ -174,14 +173,14 @@ namespace ObroZa.Client.Maui.Services
                 cBFSVault.OpenVault(OpenVaultMode.fmReadWrite, 0);
 
                 string pwd = string.Empty;
-                using (var mss = cBFSVault.OpenRootData())
+                using (var rootData = cBFSVault.OpenRootData())
                 {
-                    byte[] b = new byte[mss.Length];
-                    mss.Read(b, 0, (int)mss.Length);
-                    string s = System.Text.Encoding.UTF8.GetString(b);
-                    BCCrypt bcc = new BCCrypt();
-                    pwd = bcc.AESDecryption(s, "ROOT_DATA_KEY_PLACEHOLDER", false);
-                    mss.Close();
+                    byte[] rootDataBytes = new byte[rootData.Length];
+                    rootData.Read(rootDataBytes, 0, (int)rootData.Length);
+                    string encryptedPassword = System.Text.Encoding.UTF8.GetString(rootDataBytes);
+                    BCCrypt crypt = new BCCrypt();
+                    pwd = crypt.AESDecryption(encryptedPassword, "ROOT_DATA_KEY_PLACEHOLDER", false);
+                    rootData.Close();
                 }
 
                 if (cBFSVault.CheckVaultPassword(pwd))
@@ -211,89 +210,89 @@ namespace ObroZa.Client.Maui.Services
             return contentinfo;
         }
 
-        public s3jsonDto GetJsonInfo(string Filepath)
+        public s3jsonDto GetJsonInfo(string filePath)
         {
-            s3jsonDto contentinfo = new s3jsonDto();
+            s3jsonDto jsonInfo = new s3jsonDto();
 			using (Cbvault cBFSVault = new Cbvault())
 			{
 				cBFSVault.RuntimeLicense = AppConstants.RuntimeLicense22;
-                Stream mss;
+                Stream stream;
                 cBFSVault.UseAccessTime = false;
                 cBFSVault.PathSeparator = '\\';
-                cBFSVault.VaultFile = Filepath;
+                cBFSVault.VaultFile = filePath;
                 cBFSVault.VaultEncryption = VaultEncryptionKind.veAES256;
                 cBFSVault.OpenVault(OpenVaultMode.fmReadWrite, 0);
                 string pwd = string.Empty;
-                using (mss = cBFSVault.OpenRootData())
+                using (stream = cBFSVault.OpenRootData())
 				{
-					byte[] b = new byte[mss.Length];
-					mss.Read(b, 0, (int)mss.Length);
-					string s = System.Text.Encoding.UTF8.GetString(b);
-					BCCrypt bcc = new BCCrypt();
-					pwd = bcc.AESDecryption(s, "ROOT_DATA_KEY_PLACEHOLDER", false);
-					mss.Close();
+					byte[] rootDataBytes = new byte[stream.Length];
+					stream.Read(rootDataBytes, 0, (int)stream.Length);
+					string encryptedPassword = System.Text.Encoding.UTF8.GetString(rootDataBytes);
+					BCCrypt crypt = new BCCrypt();
+					pwd = crypt.AESDecryption(encryptedPassword, "ROOT_DATA_KEY_PLACEHOLDER", false);
+					stream.Close();
 				}
 				if (cBFSVault.CheckVaultPassword(pwd))
 				{
 					cBFSVault.VaultPassword = pwd;
 					if (cBFSVault.Active)
 					{
-						mss = cBFSVault.OpenFileEx(AppConstants.filejson, FileOpenMode.fmRead, true, false, true, true, 0, pwd);
-						contentinfo = JsonSerializer.Deserialize<s3jsonDto>(mss);
-						mss.Dispose();
+						stream = cBFSVault.OpenFileEx(AppConstants.filejson, FileOpenMode.fmRead, true, false, true, true, 0, pwd);
+						jsonInfo = JsonSerializer.Deserialize<s3jsonDto>(stream);
+						stream.Dispose();
 						cBFSVault.CloseVault();
 					}
 				}
 			}
-			return contentinfo;
+			return jsonInfo;
         }
 
 		public Stream GetStream(string filePath, string fileName)
         {
             if (fileName != "statejson" ) return null;
 
-            mmf = new Cbvault();
-            mmf.UseAccessTime = false;
-            mmf.VaultEncryption = VaultEncryptionKind.veAES256;
-            mmf.RuntimeLicense = AppConstants.RuntimeLicense22;
-            mmf.VaultFile = filePath;
+            vault = new Cbvault();
+            vault.UseAccessTime = false;
+            vault.VaultEncryption = VaultEncryptionKind.veAES256;
+            vault.RuntimeLicense = AppConstants.RuntimeLicense22;
+            vault.VaultFile = filePath;
             Stream stateStream = null;
             
             try
             {
-                mmf.OpenVault(OpenVaultMode.fmReadWrite, 0);
+                vault.OpenVault(OpenVaultMode.fmReadWrite, 0);
                 string pwd = string.Empty;
-                using (var mss = mmf.OpenRootData())
+                using (var rootData = vault.OpenRootData())
                 {
-                    byte[] b = new byte[mss.Length];
-                    mss.Read(b, 0, (int)mss.Length);
-                    string s = System.Text.Encoding.UTF8.GetString(b);
-                    BCCrypt bcc = new BCCrypt();
-                    pwd = bcc.AESDecryption(s, "ROOT_DATA_KEY_PLACEHOLDER", false);
-                    mss.Close();
+                    byte[] rootDataBytes = new byte[rootData.Length];
+                    rootData.Read(rootDataBytes, 0, (int)rootData.Length);
+                    string encryptedPassword = System.Text.Encoding.UTF8.GetString(rootDataBytes);
+                    BCCrypt crypt = new BCCrypt();
+                    pwd = crypt.AESDecryption(encryptedPassword, "ROOT_DATA_KEY_PLACEHOLDER", false);
+                    rootData.Close();
                 }
-                if (mmf.CheckVaultPassword(pwd))
+                if (vault.CheckVaultPassword(pwd))
                 {
-                    mmf.VaultPassword = pwd;
-                    string fsss = string.Empty;
-                    string pss = string.Empty;
-                    if (mmf.Active)
+                    vault.VaultPassword = pwd;
+                    string stateFileName = string.Empty;
+                    string statePassword = string.Empty;
+                    if (vault.Active)
                     {
-                        fsss = mmf.GetFileTagAsString("cryptstream", "fcrypt");
-                        pss  = mmf.GetFileTagAsString("cryptstream", "pcrypt");
+                        stateFileName = vault.GetFileTagAsString("cryptstream", "fcrypt");
+                        statePassword  = vault.GetFileTagAsString("cryptstream", "pcrypt");
 
                     }
-                    using var mss = mmf.OpenFileEx("app.min.ttl", FileOpenMode.fmRead, true, false, true, true, 0, pwd);
-                    RioProductDto product = JsonSerializer.Deserialize<RioProductDto>(mss);
+                    using var productStream = vault.OpenFileEx("app.min.ttl", FileOpenMode.fmRead, true, false, true, true, 0, pwd);
+                    RioProductDto product = JsonSerializer.Deserialize<RioProductDto>(productStream);
 
-                    stateStream = mmf.OpenFileEx(fsss, FileOpenMode.fmRead, true, false, true, true, 0, pwd);
+                    stateStream = vault.OpenFileEx(stateFileName, FileOpenMode.fmRead, true, false, true, true, 0, pwd);
                 }
             }
             catch
             {
-                mmf.CloseVault();
-                mmf.Dispose();
-                mmf = null;
+                vault.CloseVault();
+                vault.Dispose();
+                vault = null;
                 throw;
             }
 
@@ -302,15 +301,15 @@ namespace ObroZa.Client.Maui.Services
 
         public void Close(bool force=false)
         {
-            if (mmf is not null && mmf.Active)
+            if (vault is not null && vault.Active)
             {
-                mmf.CloseVault();
+                vault.CloseVault();
             }
         }
 
         public void DeleteFile(string fileName)
         {
-            mmf.DeleteFile(fileName);
+            vault.DeleteFile(fileName);
         }
 
         public RioProductDto GetProduct()
@@ -336,9 +335,9 @@ namespace ObroZa.Client.Maui.Services
 
         ~MauiContainer2022Service()
         {
-            if (mmf is not null && mmf.Active)
+            if (vault is not null && vault.Active)
             {
-                mmf.CloseVault();
+                vault.CloseVault();
             }
         }
     }

@@ -57,7 +57,7 @@ public interface IContainerService
     Stream CreateFileEx(string fileName);
     bool FileExists(string fileName);
     RioContentInfoDto GetContentInfo(string filePath, string fileName);
-    s3jsonDto GetJsonInfo(string Filepath);
+    s3jsonDto GetJsonInfo(string filePath);
     Stream GetStream(string filePath, string fileName);
     void Close(bool force = false);
     void DeleteFile(string fileName);
