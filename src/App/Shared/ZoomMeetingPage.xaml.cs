@@ -15,14 +15,14 @@ public partial class ZoomMeetingPage : ContentPage
         InitializeComponent();
         try
         {
-            BCCrypt bc = new BCCrypt();
+            BCCrypt crypt = new BCCrypt();
             string key = "<AES_KEY_PLACEHOLDER>";
             // The meeting number and password arrive AES-encrypted. Each is decrypted, then
             // encrypted again with CryptoHelper before it goes into the link.
-            string zoomMeetingNumber = bc.AESDecryption(pageRequest.ProductRetrive.EncZoomMeetingID, key, false);
+            string zoomMeetingNumber = crypt.AESDecryption(pageRequest.ProductRetrive.EncZoomMeetingID, key, false);
             string encMeetingNumberApi = CryptoHelper.Encrypt(zoomMeetingNumber);
 
-            string decZoomMeetingPassword = bc.AESDecryption(pageRequest.ProductRetrive.EncZoomMeetingPassword, key, false);
+            string decZoomMeetingPassword = crypt.AESDecryption(pageRequest.ProductRetrive.EncZoomMeetingPassword, key, false);
             string encMeetingPasswordApi = CryptoHelper.Encrypt(decZoomMeetingPassword);
 
             // Every value is URL-encoded because it becomes part of the link. Encrypted text and

@@ -13,7 +13,7 @@ namespace ObroZa.Client.Maui.Helpers
 		{
 			// Binding to port 0 lets the OS choose a free loopback port. The listener is stopped
 			// before returning, so the port is not held open.
-			int port; TcpListener l = new TcpListener(IPAddress.Loopback, 0); l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port;
+			int port; TcpListener listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop(); return port;
 		}
 	}
 }

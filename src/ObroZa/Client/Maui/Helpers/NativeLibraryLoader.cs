@@ -44,9 +44,7 @@ namespace ObroZa.Client.Maui.Helpers
 		public static void RegisterResolver()
 		{
 			Assembly assembly = typeof(NativeLibraryLoader).Assembly;
-			DllImportResolver resolver;
-			resolver = CBVaultImportResolver;
-			NativeLibrary.SetDllImportResolver(assembly, resolver);
+			NativeLibrary.SetDllImportResolver(assembly, CBVaultImportResolver);
 		}
 	}
 }

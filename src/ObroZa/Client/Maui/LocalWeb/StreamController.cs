@@ -26,9 +26,9 @@ namespace ObroZa.Client.Maui.LocalWeb
 			{
 				try
 				{
-					using var extStream = HttpContext.OpenResponseText();
+					using var responseText = HttpContext.OpenResponseText();
 					HttpContext.Response.ContentType = MimeType.PlainText;
-					await extStream.WriteAsync(AppConstants.M3u8File);
+					await responseText.WriteAsync(AppConstants.M3u8File);
 					// To avoid bad usage clear the secret
 					AppConstants.M3u8ClientSecret = null;
 				}

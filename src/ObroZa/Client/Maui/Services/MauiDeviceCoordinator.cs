@@ -21,8 +21,7 @@ public partial class MauiDeviceCoordinator : IBitDeviceCoordinator
 
     public double GetStatusBarHeight()
     {
-        var statusBarHeight = 25d;
-        return statusBarHeight;
+        return 25d;
     }
 
     public async Task ApplyTheme(bool isDark)
@@ -39,8 +38,7 @@ public partial class MauiDeviceCoordinator : IBitDeviceCoordinator
     {
         // The result always starts with "MAUI - ", followed by the OS version string from
         // System.Environment.
-        var finalString = $"MAUI - {System.Environment.OSVersion.VersionString}";
-        return finalString;
+        return $"MAUI - {System.Environment.OSVersion.VersionString}";
     }
 
     public async Task<string> GetDeviceId()
@@ -142,9 +140,9 @@ public partial class MauiDeviceCoordinator : IBitDeviceCoordinator
         else if (Microsoft.Maui.Devices.DeviceInfo.Current.Platform == Microsoft.Maui.Devices.DevicePlatform.WinUI)
         {
             // Check if it's a tablet or computer
-            var isTabletLaptop = await IsRunningOnLaptop();
+            var isLaptop = await IsRunningOnLaptop();
             // Chooses between the Windows laptop and plain Windows device categories.
-            if (isTabletLaptop)
+            if (isLaptop)
             {
                 return AllowedDevicesDto.WindowsLaptop;
             }

@@ -217,7 +217,7 @@ public class MauiDownloadService : IDownloadService
 
     private async Task<bool> ValidateAnalytics()
     {
-        ContentValidationTrackingModel cvtm;
+        ContentValidationTrackingModel trackingModel;
 
         // Both lookups key on content, product, signed-in user and activation id. The user id is
         // read from storage and parsed with Convert.ToInt32 on each call.
@@ -261,7 +261,7 @@ public class MauiDownloadService : IDownloadService
 
             TotalWatchTimeinSeconds = SelectedContent.TotalWatchTimeInSeconds;
             var watchTimeDebit = await dataService.WatchTimeInSecondsDebitForProductByActivationId(SelectedProduct.Id);
-            cvtm = new ContentValidationTrackingModel(SelectedProduct.SerialKeyOpens.Value, analytics.AdditionalOpens, analytics.ConsumedOpens, analyticsDetails.OpensDetails, SelectedProduct.SerialKeyWatchTime.Value, analytics.AdditionalWatchTime, SelectedContent.DurationInSeconds, analytics.ConsumedWatchTime, analyticsDetails.WatchTimeInSecondsDetails, Convert.ToInt32(SelectedProduct.SerialKeyTotalAllowedDuration), watchTimeDebit, Convert.ToInt32(SelectedProduct.SerialKeyEWatchTimeType));
+            trackingModel = new ContentValidationTrackingModel(SelectedProduct.SerialKeyOpens.Value, analytics.AdditionalOpens, analytics.ConsumedOpens, analyticsDetails.OpensDetails, SelectedProduct.SerialKeyWatchTime.Value, analytics.AdditionalWatchTime, SelectedContent.DurationInSeconds, analytics.ConsumedWatchTime, analyticsDetails.WatchTimeInSecondsDetails, Convert.ToInt32(SelectedProduct.SerialKeyTotalAllowedDuration), watchTimeDebit, Convert.ToInt32(SelectedProduct.SerialKeyEWatchTimeType));
 
             return true;
         }
@@ -273,7 +273,7 @@ public class MauiDownloadService : IDownloadService
         ProductTotalAllowedDuration = totalAllowedDuration * 3600;
         var productWatchTimeDebit = await dataService.WatchTimeInSecondsDebitForProductByActivationId(SelectedProduct.Id);
 
-        cvtm = new ContentValidationTrackingModel(Convert.ToInt32(SelectedProduct.SerialKeyOpens), analytics.AdditionalOpens, analytics.ConsumedOpens, analyticsDetails.OpensDetails, Convert.ToInt32(SelectedProduct.SerialKeyWatchTime), analytics.AdditionalWatchTime, SelectedContent.DurationInSeconds, analytics.ConsumedWatchTime, analyticsDetails.WatchTimeInSecondsDetails, Convert.ToInt32(SelectedProduct.SerialKeyTotalAllowedDuration), productWatchTimeDebit, Convert.ToInt32(SelectedProduct.SerialKeyEWatchTimeType));
+        trackingModel = new ContentValidationTrackingModel(Convert.ToInt32(SelectedProduct.SerialKeyOpens), analytics.AdditionalOpens, analytics.ConsumedOpens, analyticsDetails.OpensDetails, Convert.ToInt32(SelectedProduct.SerialKeyWatchTime), analytics.AdditionalWatchTime, SelectedContent.DurationInSeconds, analytics.ConsumedWatchTime, analyticsDetails.WatchTimeInSecondsDetails, Convert.ToInt32(SelectedProduct.SerialKeyTotalAllowedDuration), productWatchTimeDebit, Convert.ToInt32(SelectedProduct.SerialKeyEWatchTimeType));
 
         float totalWatchTime;
         // Additional watch time is added only when it is positive. Otherwise the serial key value
@@ -298,9 +298,9 @@ public class MauiDownloadService : IDownloadService
             return false;
         }
 
-        if (cvtm.OpensBalanceTotal <= 0)
+        if (trackingModel.OpensBalanceTotal <= 0)
         {
-            await MainThread.InvokeOnMainThreadAsync(() => OnTotalBalanceValidityExceeded(cvtm));
+            await MainThread.InvokeOnMainThreadAsync(() => OnTotalBalanceValidityExceeded(trackingModel));
             return false;
         }
 
@@ -325,7 +325,7 @@ public class MauiDownloadService : IDownloadService
 
         // The credit check runs only when the product has a positive hours credit. The consumed
         // time is then compared with that credit in seconds.
-        if (cvtm.WatchTimeInHoursCreditForProduct > 0 && analytics.ConsumedWatchTime > cvtm.WatchTimeInSecondsCreditForProduct)
+        if (trackingModel.WatchTimeInHoursCreditForProduct > 0 && analytics.ConsumedWatchTime > trackingModel.WatchTimeInSecondsCreditForProduct)
         {
             await MainThread.InvokeOnMainThreadAsync(CreditBalanceAllowedWatchTimeExceeded);
             return false;
@@ -478,9 +478,9 @@ public class MauiDownloadService : IDownloadService
         return await ValidateAnalytics();
     }
 
-    async void OnTotalBalanceValidityExceeded(ContentValidationTrackingModel cvtm)
+    async void OnTotalBalanceValidityExceeded(ContentValidationTrackingModel trackingModel)
     {
-        await Microsoft.Maui.Controls.Application.Current.MainPage.DisplayAlert(cvtm.OpensBalanceTotalTitle, cvtm.OpensBalanceTotalMessage, "Ok");
+        await Microsoft.Maui.Controls.Application.Current.MainPage.DisplayAlert(trackingModel.OpensBalanceTotalTitle, trackingModel.OpensBalanceTotalMessage, "Ok");
     }
 
     async void OnDownloadUrlMissing()
@@ -616,10 +616,10 @@ public class MauiDownloadService : IDownloadService
         content.DownloadPercentage = 0;
         content.ProgressVisibility = false;
         content.DownloadStatus = "";
-        string dir = Utility.GetFilePathAndName(content.DownloadUrl)[0];
+        string filePath = Utility.GetFilePathAndName(content.DownloadUrl)[0];
         try
         {
-            if (File.Exists(dir)) { File.Delete(dir); }
+            if (File.Exists(filePath)) { File.Delete(filePath); }
         }
         catch (Exception ex)
         {

@@ -139,9 +139,9 @@ public class MauiFilePickerService : IFilePickerService
 
             // Each pattern runs its own search, so results are grouped by extension in this order,
             // not by folder or name.
-            foreach (string s in new[] { "*.txt", "*.docx", "*.doc", "*.xlsx", "*.xls", "*.ppt", "*.pptx", "*.pdf" })
+            foreach (string pattern in new[] { "*.txt", "*.docx", "*.doc", "*.xlsx", "*.xls", "*.ppt", "*.pptx", "*.pdf" })
             {
-                files.AddRange(directory.GetFiles(string.Format(@"{0}", s), searchOptions));
+                files.AddRange(directory.GetFiles(pattern, searchOptions));
 
             }
 
@@ -167,19 +167,19 @@ public class MauiFilePickerService : IFilePickerService
 
     public async Task<string> GetFolderAsync()
     {
-        string FolderPath = "";
+        string folderPath = "";
 
-        var folderPicker = await FolderPicker.Default.PickAsync(default);
+        var folderPickerResult = await FolderPicker.Default.PickAsync(default);
 
-        // On cancel or failure FolderPath stays an empty string, never null.
+        // On cancel or failure folderPath stays an empty string, never null.
         // GetFilesFromFolderAsync relies on this through its IsNullOrEmpty check.
-        if (folderPicker.IsSuccessful)
+        if (folderPickerResult.IsSuccessful)
         {
-            FolderPath = folderPicker.Folder.Path;
+            folderPath = folderPickerResult.Folder.Path;
 
         }
 
-        return FolderPath;
+        return folderPath;
     }
 
 

@@ -66,22 +66,17 @@ namespace ObroZa.Client.Maui.Services
         public async Task<string> GetPdfUri(string filePath, IContainerService containerService)
         {
             _containerService = containerService;
-            var text = "";
-
             containerService.Open(filePath, "rb", false);
             var filename = containerService.filename;
 
             using var stream = containerService.OpenFileEx(filename, "rb");
-            var memorystream = new MemoryStream();
-            stream.CopyTo(memorystream);
+            var memoryStream = new MemoryStream();
+            stream.CopyTo(memoryStream);
 
-            memorystream.Seek(0, SeekOrigin.Begin);
+            memoryStream.Seek(0, SeekOrigin.Begin);
             // A data URI lets the viewer load the PDF without a local server; the whole file is
             // held in memory and grows by about a third as Base64, e.g. 3 MB becomes 4 MB.
-            var base64OfStream = @"data:application/pdf;base64," + Convert.ToBase64String(memorystream.ToArray());
-
-            text = base64OfStream;
-            return text;
+            return @"data:application/pdf;base64," + Convert.ToBase64String(memoryStream.ToArray());
         }
 
         /// <summary>

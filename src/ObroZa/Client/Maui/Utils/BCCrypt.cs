@@ -15,23 +15,23 @@ public class BCCrypt
 
     public string AESEncryption(string plain, string key, bool fips)
     {
-        var encoding = new BCEngine(new AesEngine(), _encoding);
-        encoding.SetPadding(_padding);
-        return encoding.Encrypt(plain, key);
+        var engine = new BCEngine(new AesEngine(), _encoding);
+        engine.SetPadding(_padding);
+        return engine.Encrypt(plain, key);
     }
 
     public string AESDecryption(string cipher, string key, bool fips)
     {
-        BCEngine encoding = new(new AesEngine(), _encoding);
-        encoding.SetPadding(_padding);
-        return encoding.Decrypt(cipher, key);
+        BCEngine engine = new(new AesEngine(), _encoding);
+        engine.SetPadding(_padding);
+        return engine.Decrypt(cipher, key);
     }
 
     public string NewPassword()
     {
-        var iv = new byte[16];
+        var passwordBytes = new byte[16];
         SecureRandom rand = new SecureRandom();
-        rand.NextBytes(iv);
-        return Convert.ToBase64String(iv);
+        rand.NextBytes(passwordBytes);
+        return Convert.ToBase64String(passwordBytes);
     }
 }

@@ -27,26 +27,26 @@ public class BCEngine
 
     public string Encrypt(string plain, string key)
     {
-        var plainBytes = CryptoProcess(true, _encoding.GetBytes(plain), key);
-        return Convert.ToBase64String(plainBytes);
+        var cipherBytes = CryptoProcess(true, _encoding.GetBytes(plain), key);
+        return Convert.ToBase64String(cipherBytes);
     }
     public string Decrypt(string cipher, string key)
     {
-        var cipherBytes = CryptoProcess(false, Convert.FromBase64String(cipher), key);
-        return _encoding.GetString(cipherBytes, 0, cipherBytes.Length);
+        var plainBytes = CryptoProcess(false, Convert.FromBase64String(cipher), key);
+        return _encoding.GetString(plainBytes, 0, plainBytes.Length);
     }
 
     private byte[]? CryptoProcess(bool isEncryption, byte[] input, string key)
     {
-        byte[] k, output = null;
+        byte[] keyBytes, output = null;
         try
         {
             _cipher = _padding == null
                 ? new PaddedBufferedBlockCipher(_blockCipher, new Pkcs7Padding())
                 : new PaddedBufferedBlockCipher(_blockCipher, _padding);
 
-            k = _encoding.GetBytes(key);
-            _cipher.Init(isEncryption, new KeyParameter(k));
+            keyBytes = _encoding.GetBytes(key);
+            _cipher.Init(isEncryption, new KeyParameter(keyBytes));
             output = _cipher.DoFinal(input);
         }
         catch (CryptoException ex)

@@ -10,18 +10,18 @@ public class CryptoHelper
 {
 	public static string Encrypt(string encryptString)
 	{
-		string EncryptionKey = "ENCRYPTION_KEY_PLACEHOLDER";
-		byte[] numArray = Encoding.Unicode.GetBytes(encryptString);
+		string encryptionKey = "ENCRYPTION_KEY_PLACEHOLDER";
+		byte[] plainBytes = Encoding.Unicode.GetBytes(encryptString);
 		using (Aes aes = Aes.Create())
 		{
-			Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(EncryptionKey, new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 });
+			Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(encryptionKey, new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 });
 			aes.Key = rfc2898DeriveBytes.GetBytes(32);
 			aes.IV = rfc2898DeriveBytes.GetBytes(16);
 			using (MemoryStream memoryStream = new MemoryStream())
 			{
 				using (CryptoStream cryptoStream = new CryptoStream(memoryStream, aes.CreateEncryptor(), CryptoStreamMode.Write))
 				{
-					cryptoStream.Write(numArray, 0, (int)numArray.Length);
+					cryptoStream.Write(plainBytes, 0, plainBytes.Length);
 					cryptoStream.Close();
 				}
 				encryptString = Convert.ToBase64String(memoryStream.ToArray());
@@ -32,20 +32,20 @@ public class CryptoHelper
 
 	public static string Decrypt(string cipherText)
 	{
-		byte[] numArray;
-		string EncryptionKey = "ENCRYPTION_KEY_PLACEHOLDER";
+		byte[] cipherBytes;
+		string encryptionKey = "ENCRYPTION_KEY_PLACEHOLDER";
         cipherText = cipherText.Replace(" ", "+");
-		numArray = Convert.FromBase64String(cipherText);
+		cipherBytes = Convert.FromBase64String(cipherText);
         using (Aes aes = Aes.Create())
 		{
-			Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(EncryptionKey, new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 });
+			Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(encryptionKey, new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 });
 			aes.Key = rfc2898DeriveBytes.GetBytes(32);
 			aes.IV = rfc2898DeriveBytes.GetBytes(16);
 			using (MemoryStream memoryStream = new MemoryStream())
 			{
 				using (CryptoStream cryptoStream = new CryptoStream(memoryStream, aes.CreateDecryptor(), CryptoStreamMode.Write))
 				{
-                    cryptoStream.Write(numArray, 0, (int)numArray.Length);
+                    cryptoStream.Write(cipherBytes, 0, cipherBytes.Length);
 					cryptoStream.Close();
 				}
 				cipherText = Encoding.Unicode.GetString(memoryStream.ToArray());

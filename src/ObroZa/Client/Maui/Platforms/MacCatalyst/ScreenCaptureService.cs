@@ -46,22 +46,21 @@ public class ScreenCaptureService : IScreenService
 
     public void CheckScreenMirroring()
     {
-        uint[]? displays = null;
         uint displayCount = 0;
         // The buffer holds 16 entries, so displayCount never exceeds 16 and any further active
         // displays are not reported.
-        uint actualCount = 16;
+        uint maxDisplays = 16;
 
-        displays = new uint[actualCount];
-        CGGetActiveDisplayList(actualCount, displays, out displayCount);
+        uint[] displays = new uint[maxDisplays];
+        CGGetActiveDisplayList(maxDisplays, displays, out displayCount);
 
         // Only the first displayCount entries are filled; the rest of the array stays zero.
         for (uint i = 0; i < displayCount; i++)
         {
             uint display = displays[i];
             // Asleep displays are skipped, and so are offline ones at the next check.
-            bool isMirroring = CGDisplayIsAsleep(display) != 0 ? false : true;
-            if (isMirroring)
+            bool isAwake = CGDisplayIsAsleep(display) == 0;
+            if (isAwake)
             {
                 if (CGDisplayIsOnline(display) != 0)
                 {

@@ -65,18 +65,18 @@ public class MacCatalystPushNotificationService : PushNotificationServiceBase
     /// </summary>
     private string GetFailedMessage() => Token is null ? "Please allow notifications!" : "Notification not supported.";
     public MacCatalystPushNotificationService(
-        IAccountController autoInjectedAccountController,
-        ClientAppSettings autoInjectedClientAppSettings,
-        IConfiguration autoInjectedConfiguration,
-        JsonSerializerOptions autoInjectedJsonSerializerOptions,
-        IJSRuntime autoInjectedJsRuntime,
-        IPushNotificationController autoInjectedPushNotificationController) : base(
-            autoInjectedAccountController,
-            autoInjectedClientAppSettings,
-            autoInjectedConfiguration,
-            autoInjectedJsonSerializerOptions,
-            autoInjectedJsRuntime,
-            autoInjectedPushNotificationController)
+        IAccountController accountController,
+        ClientAppSettings clientAppSettings,
+        IConfiguration configuration,
+        JsonSerializerOptions jsonSerializerOptions,
+        IJSRuntime jsRuntime,
+        IPushNotificationController pushNotificationController) : base(
+            accountController,
+            clientAppSettings,
+            configuration,
+            jsonSerializerOptions,
+            jsRuntime,
+            pushNotificationController)
     {
     }
 }
