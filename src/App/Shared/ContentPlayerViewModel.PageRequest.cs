@@ -74,7 +74,7 @@ public partial class ContentPlayerViewModel : ObservableObject
                 bool isLaptop = await deviceService.IsRunningOnLaptop();
 
                 // The device category depends only on the laptop check; it is not assigned to the
-                // log in the shown code.
+                // log.
                 string deviceCategory = isLaptop == true ? ResourceStrings.LookupText(36049) : ResourceStrings.LookupText(35960);
                 AnalyticsLog21 analyticsLog = new AnalyticsLog21();
                 analyticsLog.ActivationId = request.Product.Id;

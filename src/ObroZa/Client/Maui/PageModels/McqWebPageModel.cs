@@ -66,7 +66,7 @@ namespace ObroZa.Client.Maui.PageModels
 
                     string host = "https://play.exams.example/app/mcqfpa";
 
-                    // Placeholder indexes are out of order: at takes authtoken ({2}), rt takes
+                    // Placeholder indexes are out of order: at takes authToken ({2}), rt takes
                     // recordType ({1}), id is contentId, st is productId and ex is the chosen
                     // attempt. Keep each index paired with its query key when editing.
                     this.Url = string.Format("{0}?at={2}&rt={1}&id={3}&st={4}&ex={5}", host, recordType, authToken, contentId, productId, ExamAttemptId);
@@ -96,8 +96,8 @@ namespace ObroZa.Client.Maui.PageModels
             var reportAttemptId = this.ExamDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus == 1 || x.EStatus == 8).Any()
                 ? this.ExamDetails.examAttemptList.ExamAttempts.Where(x => x.EStatus == 1 || x.EStatus == 8).Max(x => x.Id)
                 : 0;
-            var atoken = await this._authTokenProvider.GetAccessTokenAsync();
-            string token = atoken.ToString();
+            var accessToken = await this._authTokenProvider.GetAccessTokenAsync();
+            string token = accessToken.ToString();
             var recId = await this._settingsService.GetItem("recId");
             int recordId = Convert.ToInt32(recId);
             string recordType = recordId.ToString();
